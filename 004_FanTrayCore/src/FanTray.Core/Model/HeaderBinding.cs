@@ -1,0 +1,3 @@
+namespace FanTray.Core.Model;
+
+public sealed record HeaderBinding(string ControlId, string? RpmSensorId);

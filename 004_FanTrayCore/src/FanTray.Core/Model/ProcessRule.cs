@@ -1,0 +1,3 @@
+namespace FanTray.Core.Model;
+
+public sealed record ProcessRule(string ProcessPattern, string ModeId);

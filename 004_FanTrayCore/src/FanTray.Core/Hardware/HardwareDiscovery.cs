@@ -71,7 +71,7 @@ public static class HardwareDiscovery
             fans.Add(new DiscoveredFan(
                 ControlId: control.Id,
                 RpmSensorId: rpm?.Id,
-                DisplayName: name,
+                Name: name,
                 HardwareName: control.HardwareName,
                 IsGpu: control.Source == SensorSource.Gpu));
         }

@@ -32,4 +32,22 @@ public static class PanelLayout
         prefs.HiddenCards.Remove(key);
         if (!visible) prefs.HiddenCards.Add(key);
     }
+    /// <summary>
+    /// Moves a card up (-1) or down (+1) past its neighbour in the same section, writing the whole
+    /// order into <see cref="PanelPreferences.CardOrder"/>. False when it is already at that end.
+    /// </summary>
+    public static bool Move(PanelPreferences prefs, IReadOnlyList<string> all, IReadOnlyList<string> sectionKeys,
+        string key, int delta)
+    {
+        var order = Order(all, prefs).ToList();
+        var section = order.Where(sectionKeys.Contains).ToList();
+        var at = section.IndexOf(key);
+        var to = at + Math.Sign(delta);
+        if (at < 0 || delta == 0 || to < 0 || to >= section.Count) return false;
+
+        var (a, b) = (order.IndexOf(key), order.IndexOf(section[to]));
+        (order[a], order[b]) = (order[b], order[a]);
+        prefs.CardOrder = order;
+        return true;
+    }
 }

@@ -91,7 +91,7 @@ public static class FanRoles
 
         device.NeedsIdentification = false;
         device.Controlled = role != FanRole.LeaveWithBios;
-        device.Type = role == FanRole.Pump ? DeviceType.PumpFan : DeviceType.Fan;
+        device.Type = role == FanRole.Pump ? DeviceType.Pump : DeviceType.Fan;
 
         if (role is FanRole.CaseExhaust)
         {

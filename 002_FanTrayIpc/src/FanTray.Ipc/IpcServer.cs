@@ -102,6 +102,11 @@ public sealed class IpcServer
 
     private NamedPipeServerStream CreatePipe(bool first)
     {
+        // Fora do Windows não há ACL de pipe: um pipe simples.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, MaxConnections, PipeTransmissionMode.Byte,
+                first ? PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance : PipeOptions.Asynchronous);
+
         var security = new PipeSecurity();
 
         // SYSTEM e Administrators têm controle total.

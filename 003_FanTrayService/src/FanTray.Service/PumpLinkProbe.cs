@@ -39,8 +39,8 @@ public static class PumpLinkProbe
         var pump = hw.Pump.RpmSensorId;                  // CPU_OPT
 
         IHardwareBackend backend = simulated
-            ? new SimulatedBackend(null, 42, allowWrite: true)
-            : new LhmBackend(allowControllerReset: true);
+            ? new SimulatedBackend(null, 42, gpuControllable: true)
+            : new LhmBackend(allowWrites: true);
 
         try
         {

@@ -60,15 +60,15 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
         _fans =
         [
             // CPU_FAN: ventoinha do radiador
-            new SimFan("cpu_fan", "CPU_FAN", SensorSource.SuperIo, maxRpm: 2050, stopDuty: 20, startDuty: 30, SimFanRole.Radiator),
+            new SimFan("cpu_fan", "CPU_FAN", SensorSource.Motherboard, maxRpm: 2050, stopDuty: 20, startDuty: 30, SimFanRole.Radiator),
             // CPU_OPT: a bomba
-            new SimFan("cpu_opt", "CPU_OPT", SensorSource.SuperIo, maxRpm: 1100, stopDuty: 25, startDuty: 35, SimFanRole.Pump),
+            new SimFan("cpu_opt", "CPU_OPT", SensorSource.Motherboard, maxRpm: 1100, stopDuty: 25, startDuty: 35, SimFanRole.Pump),
             // CHA_FAN1/2: ventoinhas do gabinete
-            new SimFan("cha_fan1", "CHA_FAN1", SensorSource.SuperIo, maxRpm: 2080, stopDuty: 15, startDuty: 25, SimFanRole.Case),
-            new SimFan("cha_fan2", "CHA_FAN2", SensorSource.SuperIo, maxRpm: 2680, stopDuty: 15, startDuty: 25, SimFanRole.Case),
+            new SimFan("cha_fan1", "CHA_FAN1", SensorSource.Motherboard, maxRpm: 2080, stopDuty: 15, startDuty: 25, SimFanRole.Case),
+            new SimFan("cha_fan2", "CHA_FAN2", SensorSource.Motherboard, maxRpm: 2680, stopDuty: 15, startDuty: 25, SimFanRole.Case),
             // duas ventoinhas da GPU
-            new SimFan("gpu_fan1", "GPU Fan 1", SensorSource.GpuEmbedded, maxRpm: 3000, stopDuty: 30, startDuty: 30, SimFanRole.Gpu),
-            new SimFan("gpu_fan2", "GPU Fan 2", SensorSource.GpuEmbedded, maxRpm: 3000, stopDuty: 30, startDuty: 30, SimFanRole.Gpu)
+            new SimFan("gpu_fan1", "GPU Fan 1", SensorSource.Gpu, maxRpm: 3000, stopDuty: 30, startDuty: 30, SimFanRole.Gpu),
+            new SimFan("gpu_fan2", "GPU Fan 2", SensorSource.Gpu, maxRpm: 3000, stopDuty: 30, startDuty: 30, SimFanRole.Gpu)
         ];
 
         _byControl = _fans.ToDictionary(f => f.ControlId);
@@ -77,15 +77,15 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
         List<SensorInfo> sensors =
         [
             new(CpuPackageId, "CPU Package", SensorKind.Temperature, SensorSource.Cpu, false, "Simulated CPU"),
-            new(GpuCoreId, "GPU Core", SensorKind.Temperature, SensorSource.GpuEmbedded, false, "Simulated GPU"),
-            new(GpuHotSpotId, "GPU Hot Spot", SensorKind.Temperature, SensorSource.GpuEmbedded, false, "Simulated GPU"),
-            new(LiquidId, "Liquid", SensorKind.Temperature, SensorSource.SuperIo, false, "Simulated SuperIO"),
-            new(MotherboardId, "Motherboard", SensorKind.Temperature, SensorSource.SuperIo, false, "Simulated SuperIO")
+            new(GpuCoreId, "GPU Core", SensorKind.Temperature, SensorSource.Gpu, false, "Simulated GPU"),
+            new(GpuHotSpotId, "GPU Hot Spot", SensorKind.Temperature, SensorSource.Gpu, false, "Simulated GPU"),
+            new(LiquidId, "Liquid", SensorKind.Temperature, SensorSource.Motherboard, false, "Simulated SuperIO"),
+            new(MotherboardId, "Motherboard", SensorKind.Temperature, SensorSource.Motherboard, false, "Simulated SuperIO")
         ];
 
         foreach (SimFan fan in _fans)
         {
-            string by = fan.Source == SensorSource.GpuEmbedded ? "Simulated GPU" : "Simulated SuperIO";
+            string by = fan.Source == SensorSource.Gpu ? "Simulated GPU" : "Simulated SuperIO";
             sensors.Add(new SensorInfo(fan.RpmId, fan.Name, SensorKind.Fan, fan.Source, false, by));
             sensors.Add(new SensorInfo(fan.ControlId, fan.Name + " Control", SensorKind.Control, fan.Source,
                 fan.Role != SimFanRole.Gpu || _gpuControllable, by));
@@ -199,15 +199,13 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
         lock (_gate)
         {
             return new SystemUsage(
-                CpuProcessorTime: (float)(5 + _load * 90),
-                CpuUtility: (float)(15 + _load * 110),
-                TotalMemoryUsedGiB: mem?.usedRam,
-                TotalMemoryLoad: mem?.totalRam,
+                CpuLoadPercent: (float)(5 + _load * 90),
+                RamUsedGb: mem?.usedRam,
+                RamTotalGb: mem?.totalRam,
 
-                GpuCoreLoad: (float)(_load * 97),
-                GpuMemoryUsedMiB: (float)(18 + _load * 150),
-                GpuCoreClockMhz: (float)(900 + _load * 7000),
-                GpuCoreClockRatedMhz: 12288);
+                GpuLoadPercent: (float)(_load * 97),
+                VramUsedMb: (float)(18 + _load * 150),
+                VramTotalMb: 12288);
         }
     }
 
@@ -228,8 +226,8 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
             Source = source;
             Role = role;
             MaxRpm = maxRpm;
-            RpmId = "/sim/" + (source == SensorSource.GpuEmbedded ? "gpu" : "mb") + "/fan/" + key;
-            ControlId = "/sim/" + (source == SensorSource.GpuEmbedded ? "gpu" : "mb") + "/control/" + key;
+            RpmId = "/sim/" + (source == SensorSource.Gpu ? "gpu" : "mb") + "/fan/" + key;
+            ControlId = "/sim/" + (source == SensorSource.Gpu ? "gpu" : "mb") + "/control/" + key;
         }
 
         public string Name { get; }

@@ -15,6 +15,7 @@ public static class SystemMemory
     /// </summary>
     public static (float usedRam, float totalRam)? Read()
     {
+        if (!OperatingSystem.IsWindows()) return null;
         var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
         if (!GlobalMemoryStatusEx(ref status) || status.TotalPhys is 0)
             return null;

@@ -59,6 +59,7 @@ public sealed class LhmBackend : IHardwareBackend, IDiagnosticsProvider
     {
         get
         {
+            if (!OperatingSystem.IsWindows()) return Environment.IsPrivilegedProcess;
             using var identity = WindowsIdentity.GetCurrent();
             return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         }
@@ -108,7 +109,7 @@ public sealed class LhmBackend : IHardwareBackend, IDiagnosticsProvider
         lock (_gate)
         {
             return new SystemUsage(
-                ValidPercent(_cpuLoad), ValidPower(_cpuPower), mem?.usedMb, mem?.totalMb,
+                ValidPercent(_cpuLoad), ValidPower(_cpuPower), mem?.usedRam, mem?.totalRam,
                 ValidPercent(_gpuLoad), ValidPower(_gpuPower), NonNegative(_vramUsed), NonNegative(_vramTotal));
         }
     }
@@ -234,7 +235,7 @@ public sealed class LhmBackend : IHardwareBackend, IDiagnosticsProvider
     {
         HardwareType.Cpu => SensorSource.Cpu,
         HardwareType.Motherboard or HardwareType.SuperIO or HardwareType.EmbeddedController => SensorSource.Motherboard,
-        HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel => SensorSource.GpuBoard,
+        HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel => SensorSource.Gpu,
         _ => SensorSource.Other,
     };
 
@@ -248,10 +249,10 @@ public sealed class LhmBackend : IHardwareBackend, IDiagnosticsProvider
         if (!hasSuperIo)
             _notes.Add("Nenhum chip SuperIO encontrado: as fans da placa-mãe não aparecem. Causas comuns: falta de privilégio de administrador, driver PawnIO não instalado/bloqueado, ou chip não suportado.");
 
-        bool gpu = _sensors.Any(s => s.Source == SensorSource.GpuBoard);
+        bool gpu = _sensors.Any(s => s.Source == SensorSource.Gpu);
         if (!gpu)
             _notes.Add("Nenhum sensor de placa de vídeo encontrado.");
-        else if (!_sensors.Any(s => s.Source == SensorSource.GpuBoard && s.Kind == SensorKind.Control && s.CanWrite))
+        else if (!_sensors.Any(s => s.Source == SensorSource.Gpu && s.Kind == SensorKind.Control && s.CanWrite))
             _notes.Add("A placa de vídeo não expõe controle de fan pelo LibreHardwareMonitor (somente leitura).");
     }
 

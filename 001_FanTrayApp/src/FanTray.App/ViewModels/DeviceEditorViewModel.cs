@@ -14,8 +14,37 @@ public sealed class DeviceEditorViewModel : ObservableObject
 
     /// <summary>O controle e o sensor de quando a aba abriu:
     /// <see cref="HardwareChanged"/> compara com isso.</summary>
-    public string OriginalControlId { get; }
-    public string OriginalRpmSensorId { get; }
+    public string? OriginalControlId { get; }
+    public string? OriginalRpmSensorId { get; }
+
+    public DeviceEditorViewModel(Device device)
+    {
+        Id = device.Id;
+        NeedsIdentification = device.NeedsIdentification;
+        OriginalControlId = _controlId = device.ControlId;
+        OriginalRpmSensorId = _rpmSensorId = device.RpmSensorId;
+        _name = device.Name;
+        _type = device.Type;
+        _header = device.Header ?? "";
+        _fanCount = device.FanCount.ToString(Labels.PtBr);
+        _sizeMm = device.SizeMm;
+        _rpmMax = device.RpmMax?.ToString("0", Labels.PtBr) ?? "";
+        _cfmMax = device.CfmMax?.ToString("0.#", Labels.PtBr) ?? "";
+        _headerMode = device.HeaderMode;
+        _controlled = device.Controlled;
+
+        // A tabela medida, como na janela de calibração: duty no X, RPM pelo maior medido no Y.
+        var c = device.Calibration;
+        var table = c.DutyRpmTable.OrderBy(p => p.Duty).ToList();
+        static string Pct(float? v) => v is { } x ? Labels.Pct(x) : "—";
+        HasCalibration = table.Count > 0;
+        CalibrationSummary = HasCalibration
+            ? $"Gira a partir de {Pct(c.MinSpinDuty)} · parte com {Pct(c.StartDuty)} · máx. {c.MeasuredMaxRpm?.ToString("F0", Labels.PtBr) ?? "—"} rpm"
+            : "Sem calibração.";
+        var top = Math.Max(1f, table.Count > 0 ? table.Max(p => p.Rpm) : 1f);
+        CalibrationPoints = table.Select(p => new Point(p.Duty / 100.0, p.Rpm / top)).ToList();
+        TableText = string.Join("\n", table.Select(p => $"{Labels.Pct(p.Duty)} → {p.Rpm.ToString("F0", Labels.PtBr)} rpm"));
+    }
 
     public bool IsDirty { get => _dirty; private set => Set(ref _dirty, value); }
     private bool _dirty;

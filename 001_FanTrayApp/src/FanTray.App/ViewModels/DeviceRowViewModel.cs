@@ -11,6 +11,17 @@ public sealed class DeviceRowViewModel : ObservableObject
 
     public string Id { get; }
 
+    /// <summary>Preenche a linha a partir do dispositivo do perfil.</summary>
+    public void Load(FanTray.Core.Model.Device device)
+    {
+        Name = device.Name;
+        Subtitle = Labels.Of(device.Type) + (device.Header is { } header ? " · " + header : "")
+            + (device.IsControllable ? "" : " · ligada na fonte");
+        Calibrated = device.Calibration.DutyRpmTable.Count > 0;
+        CalibrationText = Calibrated ? "calibrada" : device.IsControllable ? "sem calibração" : "";
+        Pending = device.NeedsIdentification;
+    }
+
     private string _name = "";
     public string Name { get => _name; set => Set(ref _name, value); }
 

@@ -3,10 +3,8 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text.Json;
-using FanTray.Core.Statistics;
 using FanTray.Core.Updates;
 using FanTray.Ipc;
-using FanTray.Ipc.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

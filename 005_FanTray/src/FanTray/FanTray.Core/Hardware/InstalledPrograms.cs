@@ -16,6 +16,7 @@ public static class InstalledPrograms
 {
     public static IReadOnlyList<string> DisplayNames()
     {
+        if (!OperatingSystem.IsWindows()) return [];
         var names = new List<string>();
         foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
         {

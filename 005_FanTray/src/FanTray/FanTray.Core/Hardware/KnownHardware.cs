@@ -29,33 +29,33 @@ public static class KnownBindings
     /// ASUS TUF GAMING B550M-PLUS. No liquid or system temperature is bound.
     /// </summary>
     public static HardwareBindings AsusTufB550mPlus { get; } = new(
-        CpuTemperature: "/amdcpu/0/temperature/2",
-        GpuTemperature: "/gpu-nvidia/0/temperature/0",
-        GpuHotspotTemperature: "/gpu-nvidia/0/temperature/2",
-        LiquidTemperature: null,
-        CpuFan: new("/lpc/nct6798d/0/control/1", "/lpc/nct6798d/0/fan/1"),
-        FanControl: new("/lpc/nct6798d/0/control/6", "/lpc/nct6798d/0/fan/6"),
-        Chassis1Fan: new("/lpc/nct6798d/0/control/0", "/lpc/nct6798d/0/fan/0"),
-        Chassis2Fan: new("/lpc/nct6798d/0/control/2", "/lpc/nct6798d/0/fan/2"),
+        CpuTemperatureId: "/amdcpu/0/temperature/2",
+        GpuTemperatureId: "/gpu-nvidia/0/temperature/0",
+        GpuHotSpotId: "/gpu-nvidia/0/temperature/2",
+        LiquidTemperatureId: null,
+        RadiatorFans: new("/lpc/nct6798d/0/control/1", "/lpc/nct6798d/0/fan/1"),
+        Pump: new("/lpc/nct6798d/0/control/6", "/lpc/nct6798d/0/fan/6"),
+        RearExhaust: new("/lpc/nct6798d/0/control/0", "/lpc/nct6798d/0/fan/0"),
+        FrontIntake: new("/lpc/nct6798d/0/control/2", "/lpc/nct6798d/0/fan/2"),
         GpuFans:
         [
             new HeaderBinding("/gpu-nvidia/0/control/1", "/gpu-nvidia/0/fan/1"),
             new HeaderBinding("/gpu-nvidia/0/control/2", "/gpu-nvidia/0/fan/2"),
         ],
-        SystemTemperature: null);
+        MotherboardTemperatureId: null);
 
     /// <summary>
     /// The simulated board.
     /// </summary>
     public static HardwareBindings Simulated { get; } = new(
-        CpuTemperature: "/sim/cpu/temperature/package",
-        GpuTemperature: "/sim/gpu/temperature/core",
-        GpuHotspotTemperature: "/sim/gpu/temperature/hotspot",
-        LiquidTemperature: "/sim/mb/temperature/liquid",
-        CpuFan: Sim("cpu_fan"),
-        FanControl: Sim("cpu_opt"),
-        Chassis1Fan: Sim("cha_fan1"),
-        Chassis2Fan: Sim("cha_fan2"),
+        CpuTemperatureId: "/sim/cpu/temperature/package",
+        GpuTemperatureId: "/sim/gpu/temperature/core",
+        GpuHotSpotId: "/sim/gpu/temperature/hotspot",
+        LiquidTemperatureId: "/sim/mb/temperature/liquid",
+        RadiatorFans: Sim("cpu_fan"),
+        Pump: Sim("cpu_opt"),
+        RearExhaust: Sim("cha_fan1"),
+        FrontIntake: Sim("cha_fan2"),
         GpuFans: [Sim("gpu_fan1", gpu: true), Sim("gpu_fan2", gpu: true)],
-        SystemTemperature: "/sim/mb/temperature/system");
+        MotherboardTemperatureId: "/sim/mb/temperature/system");
 }

@@ -17,7 +17,7 @@ public static class AirflowLabels
     {
         CaseSlot.Front1 => "Frente 1 (alto)", CaseSlot.Front2 => "Frente 2", CaseSlot.Front3 => "Frente 3 (baixo)",
         CaseSlot.Top1 => "Topo 1 (frente)", CaseSlot.Top2 => "Topo 2", CaseSlot.Top3 => "Topo 3 (trás)",
-        CaseSlot.Rear => "Traseira",
+        CaseSlot.Rear1 => "Traseira",
         CaseSlot.Bottom1 => "Fundo 1 (frente)", CaseSlot.Bottom2 => "Fundo 2 (trás)",
         CaseSlot.Side1 => "Lateral 1", CaseSlot.Side2 => "Lateral 2",
         _ => s.ToString()

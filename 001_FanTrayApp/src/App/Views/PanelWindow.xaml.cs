@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
+using FanTray.App.Themes;
 using FanTray.App.ViewModels;
 
 namespace FanTray.App.Views;

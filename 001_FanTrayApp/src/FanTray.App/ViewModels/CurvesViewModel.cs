@@ -86,8 +86,8 @@ public sealed partial class CurvesViewModel : ObservableObject
 
     public IReadOnlyList<Option<TemperatureCombination>> Combinations { get; } =
     [
-        new Option<TemperatureCombination>(TemperatureCombination.MaximumOf, "Maior temperatura"),
-        new Option<TemperatureCombination>(TemperatureCombination.AverageOf, "Média"),
+        new Option<TemperatureCombination>(TemperatureCombination.Max, "Maior temperatura"),
+        new Option<TemperatureCombination>(TemperatureCombination.Average, "Média"),
     ];
 
     public ICommand SaveCommand { get; }
@@ -281,7 +281,7 @@ public sealed partial class CurvesViewModel : ObservableObject
 
         var sources = curve.Sources.Select(id => e.Temperatures.GetValueOrDefault(id)).ToList();
         float? temperature = sources.Count > 0 && sources.All(v => v.HasValue)
-            ? curve.Combination == TemperatureCombination.AverageOf ? sources.Average(v => v!.Value) : sources.Max(v => v!.Value)
+            ? curve.Combination == TemperatureCombination.Average ? sources.Average(v => v!.Value) : sources.Max(v => v!.Value)
             : e.Groups.FirstOrDefault(g => g.GroupId == group.Id)?.Temperature;
 
         var active = e.ActiveModeId == _modeId;
@@ -320,7 +320,7 @@ public sealed partial class CurvesViewModel : ObservableObject
 
     private static string SourceLabel(SensorSource source) => source switch
     {
-        SensorSource.Processor => "CPU",
+        SensorSource.Cpu => "CPU",
         SensorSource.Gpu => "GPU",
         SensorSource.Motherboard => "Placa-mãe",
         _ => "Outro",

@@ -100,7 +100,7 @@ public sealed class SensorRowViewModel : ObservableObject
     {
         Id = id;
         Name = name;
-        KindText = kind switch { SensorKind.Temperature => "temp.", SensorKind.Speed => "rpm", _ => "controle" };
+        KindText = kind switch { SensorKind.Temperature => "temp.", SensorKind.Fan => "rpm", _ => "controle" };
     }
 
     public string Id { get; }
@@ -129,7 +129,7 @@ public sealed class SensorRowViewModel : ObservableObject
             return kind switch
             {
                 SensorKind.Temperature => $"{y.ToString("F1", Labels.PtBr)} °C",
-                SensorKind.Speed => $"{y.ToString("F0", Labels.PtBr)} rpm",
+                SensorKind.Fan => $"{y.ToString("F0", Labels.PtBr)} rpm",
                 _ => $"{y.ToString("F0", Labels.PtBr)} %",
             };
         }

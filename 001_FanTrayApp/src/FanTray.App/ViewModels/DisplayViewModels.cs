@@ -65,8 +65,7 @@ public sealed class GroupCardViewModel : ObservableObject
         if (controls.Count > 0 && controls.All(c => c == DeviceControl.None))
             TemperatureText = "só leitura: o driver não aceita controle";
         else if (controls.Count > 0 && controls.All(c =>
-                c == DeviceControl.Bios ||
-                c == DeviceControl.AmdOverdrive ||
+                c == DeviceControl.Driver ||
                 c == DeviceControl.None))
             TemperatureText = "com a BIOS/driver";
 
@@ -75,8 +74,8 @@ public sealed class GroupCardViewModel : ObservableObject
             null => null,
             AlertCode.Emergency => "EMERGÊNCIA",
             AlertCode.PumpFailure => "FALHA NA BOMBA",
-            AlertCode.Stall => "SEM SENSOR",
-            AlertCode.Invalid => "CONFIGURAÇÃO",
+            AlertCode.SensorLost => "SEM SENSOR",
+            AlertCode.ConfigProblem => "CONFIGURAÇÃO",
             _ => g.Override.ToString(),
         };
     }

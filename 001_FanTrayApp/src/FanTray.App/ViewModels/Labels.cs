@@ -36,12 +36,12 @@ public static class Labels
     /// <summary>Uma linha que diz quem controla o dispositivo e por quê.</summary>
     public static string Control(DeviceControl c, DeviceType type) => c switch
     {
-        DeviceControl.Full => "Controle: FanTray (segue a curva do modo ativo).",
-        DeviceControl.MeasureOnly => "Sem controle de velocidade: ligada direto na fonte.",
-        DeviceControl.Firmware => type == DeviceType.GpuFan
+        DeviceControl.FanTray => "Controle: FanTray (segue a curva do modo ativo).",
+        DeviceControl.None => "Sem controle de velocidade: ligada direto na fonte.",
+        DeviceControl.Driver => type == DeviceType.GpuFan
             ? "Controle: driver da placa de vídeo (curva automática dele). Marque \"Controlado pelo FanTray\" para usar as curvas do FanTray."
             : "Controle: BIOS. Marque \"Controlado pelo FanTray\" para usar as curvas do FanTray.",
-        DeviceControl.Unsupported => type == DeviceType.GpuFan
+        DeviceControl.NotSupported => type == DeviceType.GpuFan
             ? "Só leitura: o driver desta placa de vídeo não aceita controle das fans por software. Elas seguem a curva automática do driver."
             : "Só leitura: a placa-mãe não aceita controle por software neste header.",
         DeviceControl.ReadOnly => "Só leitura: o serviço foi instalado sem controle (sem -AllowWrite).",

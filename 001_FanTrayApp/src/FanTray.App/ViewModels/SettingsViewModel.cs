@@ -43,7 +43,7 @@ public sealed class SettingsViewModel : ObservableObject
     public IReadOnlyList<Option<TrayIconStyle>> IconStyles { get; } =
     [
         new(TrayIconStyle.Temperature, "Temperatura (número)"),
-        new(TrayIconStyle.ActiveModeColor, "Cor do modo ativo"),
+        new(TrayIconStyle.ModeColor, "Cor do modo ativo"),
     ];
 
     public IReadOnlyList<Option<TrayIconSource>> IconSources { get; } =
@@ -51,7 +51,7 @@ public sealed class SettingsViewModel : ObservableObject
         new(TrayIconSource.Cpu, "CPU"),
         new(TrayIconSource.Gpu, "GPU"),
         new(TrayIconSource.Liquid, "Líquido"),
-        new(TrayIconSource.Alternate, "Alternar CPU / GPU (a cada 3 s)"),
+        new(TrayIconSource.AlternateCpuGpu, "Alternar CPU / GPU (a cada 3 s)"),
     ];
 
     /// <summary>
@@ -251,11 +251,11 @@ public sealed class SettingsViewModel : ObservableObject
         var start = StartWithWindows;
         var roles = new (SensorRole Role, string Sensor)[]
         {
-            (SensorRole.CpuTemperature, CpuSensor),
-            (SensorRole.GpuTemperature, GpuSensor),
+            (SensorRole.Cpu, CpuSensor),
+            (SensorRole.Gpu, GpuSensor),
             (SensorRole.GpuHotSpot, HotSpotSensor),
-            (SensorRole.LiquidTemperature, LiquidSensor),
-            (SensorRole.MotherboardTemperature, BoardSensor),
+            (SensorRole.Liquid, LiquidSensor),
+            (SensorRole.Motherboard, BoardSensor),
         };
         apply = problems.Count > 0 ? null : c =>
         {

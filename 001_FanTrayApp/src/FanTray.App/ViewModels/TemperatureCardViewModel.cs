@@ -61,11 +61,11 @@ public sealed class TemperatureCardViewModel(string label) : ObservableObject
             return;
         }
 
-        Spark = series.Normalised(state.Timestamp, minSpan: 8, heightAtMin: 30)
+        Spark = series.Normalised(state.Timestamp, minSpan: 8, minSeconds: 30)
                       .Select(p => new Point(p.X, p.Y))
                       .ToList();
 
-        var span = state.Timestamp - series.Points.First().At;
+        var span = state.Timestamp - series.Points.First().Time;
         var window = span.TotalSeconds < 90 ? $"{span.TotalSeconds:F0} s" : $"{Math.Round(span.TotalMinutes):F0} min";
 
         (TrendText, TrendBrush) = series.Trend switch

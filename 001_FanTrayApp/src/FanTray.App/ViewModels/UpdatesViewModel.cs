@@ -166,7 +166,7 @@ public sealed class UpdatesViewModel : ObservableObject
     {
         try
         {
-            var node = await _connection.SendAsync(command);
+            var node = await _connection.RequestAsync(command);
             var status = UpdateStatus.TryFromNode(node);
             if (status is not null)
                 await Ui(() => Update(status));
@@ -190,7 +190,7 @@ public sealed class UpdatesViewModel : ObservableObject
     {
         try
         {
-            await _connection.ModifyConfigAsync(change);
+            await _connection.UpdateConfigAsync(change);
             if (done is not null)
                 await Ui(() => Error = done);
         }

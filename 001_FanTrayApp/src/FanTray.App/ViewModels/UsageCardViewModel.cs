@@ -35,7 +35,7 @@ public sealed class UsageCardViewModel(string key, string label, string icon, Co
         Percent = Math.Clamp(percent ?? 0, 0, 100);
 
         var series = history.Get(Key);
-        Spark = series?.NormalisedRange(now, 0, (float)sparkTop, minSpan: 30)
+        Spark = series?.NormalisedRange(now, 0, (float)sparkTop, minSeconds: 30)
                       .Select(p => new Point(p.X, p.Y))
                       .ToList();
     }

@@ -68,13 +68,13 @@ public sealed class CaseDiagram : FrameworkElement
             {
                 var (p1, p2) = filter switch
                 {
-                    CaseFace.Left => (new Point(box.Left - 6, box.Top + 8), new Point(box.Left - 6, box.Bottom - 8)),
+                    CaseFace.Front => (new Point(box.Left - 6, box.Top + 8), new Point(box.Left - 6, box.Bottom - 8)),
                     CaseFace.Top => (new Point(box.Left + 8, box.Top - 6), new Point(box.Right - 8, box.Top - 6)),
-                    CaseFace.Right => (new Point(box.Right + 6, box.Top + 8), new Point(box.Right + 6, box.Bottom - 8)),
+                    CaseFace.Rear => (new Point(box.Right + 6, box.Top + 8), new Point(box.Right + 6, box.Bottom - 8)),
                     CaseFace.Bottom => (new Point(box.Left + 8, box.Bottom + 6), new Point(box.Right - 8, box.Bottom + 6)),
                     _ => (new Point(box.Left + w * 0.2, box.Top + 4), new Point(box.Left + w * 0.45, box.Top + 4)),
                 };
-                if (filter != CaseFace.Back)
+                if (filter != CaseFace.Side)
                     dc.DrawLine(dust, p1, p2);
             }
         }
@@ -100,7 +100,7 @@ public sealed class CaseDiagram : FrameworkElement
 
             if (data is null)
             {
-                if (slot is not (CaseSlot.BottomGpuA or CaseSlot.BottomGpuB)) // o bloqueio do PCIe é para a placa de vídeo
+                if (slot is not (CaseSlot.Side1 or CaseSlot.Side2)) // o bloqueio do PCIe é para a placa de vídeo
                     dc.DrawEllipse(null, new Pen(border, 1) { DashStyle = DashStyles.Dot }, center, rElem * 0.8, rElem * 0.8);
                 continue;
             }
@@ -126,19 +126,19 @@ public sealed class CaseDiagram : FrameworkElement
             TextAlignment align;
             switch (slot)
             {
-                case CaseSlot.LeftIntakeLow or CaseSlot.LeftIntakeMid or CaseSlot.LeftIntakeHigh:
+                case CaseSlot.Front1 or CaseSlot.Front2 or CaseSlot.Front3:
                     anchor = center + new Vector(fan * 0.95 + 6, 0);
                     align = TextAlignment.Left;
                     break;
-                case CaseSlot.BackExhaust:
+                case CaseSlot.Rear1:
                     anchor = center + new Vector(-fan * 0.95 - 6, 0);
                     align = TextAlignment.Right;
                     break;
-                case CaseSlot.TopIntakeNear or CaseSlot.TopMid or CaseSlot.TopIntakeFar:
+                case CaseSlot.Top1 or CaseSlot.Top2 or CaseSlot.Top3:
                     anchor = center + new Vector(rElem + 4, rElem * 0.7);
                     align = TextAlignment.Left;
                     break;
-                case CaseSlot.BottomIntakeFront or CaseSlot.BottomMidLower:
+                case CaseSlot.Bottom1 or CaseSlot.Bottom2:
                     anchor = center + new Vector(rElem + 4, -rElem * 0.7);
                     align = TextAlignment.Left;
                     break;
@@ -157,16 +157,16 @@ public sealed class CaseDiagram : FrameworkElement
     /// <summary>Centro e vetor do fluxo de ar na face de cada ventoinha.</summary>
     private static (Point center, Vector dir) Place(CaseSlot slot, Rect b) => slot switch
     {
-        CaseSlot.LeftIntakeLow => (new Point(b.Left, b.Top + b.Height * 0.18), new Vector(1, 0)),
-        CaseSlot.LeftIntakeMid => (new Point(b.Left, b.Top + b.Height * 0.43), new Vector(1, 0)),
-        CaseSlot.LeftIntakeHigh => (new Point(b.Left, b.Top + b.Height * 0.68), new Vector(1, 0)),
-        CaseSlot.TopIntakeNear => (new Point(b.Left + b.Width * 0.22, b.Top), new Vector(0, 1)),
-        CaseSlot.TopMid => (new Point(b.Left + b.Width * 0.45, b.Top), new Vector(0, 1)),
-        CaseSlot.TopIntakeFar => (new Point(b.Left + b.Width * 0.68, b.Top), new Vector(0, 1)),
-        CaseSlot.BackExhaust => (new Point(b.Right, b.Top + b.Height * 0.28), new Vector(-1, 0)),
-        CaseSlot.BottomIntakeFront => (new Point(b.Left + b.Width * 0.25, b.Bottom), new Vector(0, -1)),
-        CaseSlot.BottomMidLower => (new Point(b.Left + b.Width * 0.50, b.Bottom), new Vector(0, -1)),
-        CaseSlot.BottomGpuA => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.38), new Vector(0, 1)),
+        CaseSlot.Front1 => (new Point(b.Left, b.Top + b.Height * 0.18), new Vector(1, 0)),
+        CaseSlot.Front2 => (new Point(b.Left, b.Top + b.Height * 0.43), new Vector(1, 0)),
+        CaseSlot.Front3 => (new Point(b.Left, b.Top + b.Height * 0.68), new Vector(1, 0)),
+        CaseSlot.Top1 => (new Point(b.Left + b.Width * 0.22, b.Top), new Vector(0, 1)),
+        CaseSlot.Top2 => (new Point(b.Left + b.Width * 0.45, b.Top), new Vector(0, 1)),
+        CaseSlot.Top3 => (new Point(b.Left + b.Width * 0.68, b.Top), new Vector(0, 1)),
+        CaseSlot.Rear1 => (new Point(b.Right, b.Top + b.Height * 0.28), new Vector(-1, 0)),
+        CaseSlot.Bottom1 => (new Point(b.Left + b.Width * 0.25, b.Bottom), new Vector(0, -1)),
+        CaseSlot.Bottom2 => (new Point(b.Left + b.Width * 0.50, b.Bottom), new Vector(0, -1)),
+        CaseSlot.Side1 => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.38), new Vector(0, 1)),
         _ /* BottomGpuB */ => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.82), new Vector(0, -1)),
     };
 

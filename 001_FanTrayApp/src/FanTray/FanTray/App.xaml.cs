@@ -67,13 +67,13 @@ public partial class App : System.Windows.Application
         }
 
         _connection = new ServiceConnection(Ipc.IpcProtocol.PipeName(simulated));
-        _tray = new TrayController(_connection, simulated, onExit: ExitInterface);
+        _tray = new TrayController(_connection, simulated, exit: ExitInterface);
         _connection.Start();
 
         // Hooks internos para edição guiada e captura: sem eles na linha de comando
         // não há como abrir o painel nem o menu em estado estável pelo script.
         if (args.Any(a => string.Equals(a, "--show-flyout", StringComparison.OrdinalIgnoreCase)))
-            _tray.ShowFlyout(activate: true);
+            _tray.ShowFlyout(stayOpen: true);
         var snapshotIndex = Array.FindIndex(args, a =>
             a.Equals("--snapshot", StringComparison.OrdinalIgnoreCase));
         if (snapshotIndex >= 0 && snapshotIndex + 2 < args.Length && int.TryParse(args[snapshotIndex + 2], out var delay))
@@ -127,7 +127,7 @@ public partial class App : System.Windows.Application
             ("cpu-dot", TrayIconLogic.ForTemperature(47, prefs, "#38BDF8")),
             ("gpu-dot", TrayIconLogic.ForTemperature(55, prefs, "#A3E635")),
             ("offline", TrayIconLogic.ForTemperature(null, prefs, null)),
-            ("mode-turbo", new TrayIconContent(TrayIconShape.ModeBadge, "", "#F97316"))
+            ("mode-turbo", new TrayIconContent(TrayIconShape.Circle, "", "#F97316", false, null))
         };
         foreach (var size in new[] { 16, 20, 24, 32 })
         {

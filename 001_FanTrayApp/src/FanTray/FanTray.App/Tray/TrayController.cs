@@ -240,7 +240,7 @@ public sealed class TrayController : IDisposable
         IEnumerable<NotifiableAlert> alerts = (status.Engine?.Alerts ?? [])
             .Select(a => new NotifiableAlert($"{a.Code}:{a.SubjectId}", a.Severity == AlertSeverity.Critical ? "FanTray — alerta crítico" : "FanTray — aviso", a.Message, a.Severity == AlertSeverity.Critical))
             .Concat(status.Conflicts.Select(c => new NotifiableAlert("conflict:" + c, "FanTray — programa em conflito", c, false)));
-        foreach (var shown in _notifier.Update(alerts, DateTimeOffset.UtcNow, prefs, foreground: true))
+        foreach (var shown in _notifier.Update(alerts, DateTimeOffset.UtcNow, prefs, suppressExisting: true))
             ShowBalloon(shown.Title, shown.Message, shown.Critical ? H.NotifyIcon.Core.NotificationIcon.Error : H.NotifyIcon.Core.NotificationIcon.Warning);
 
         // Automação: balão quando a regra ativa troca o modo — nunca no primeiro status recebido.
@@ -266,7 +266,7 @@ public sealed class TrayController : IDisposable
     /// menu até instalar ou pular.</summary>
     private string? _menuUpdateVersion;
 
-    private static string? AvailableUpdate(ServiceStatus? status) => status?.Update is { Phase: UpdatePhase.Available or UpdatePhase.Downloading or UpdatePhase.Error, AvailableVersion: { } v } ? v : null;
+    private static string? AvailableUpdate(ServiceStatus? status) => status?.Update is { Phase: UpdatePhase.Available or UpdatePhase.Downloading or UpdatePhase.Failed, AvailableVersion: { } v } ? v : null;
 
     /// <summary>Nova versão disponível: aviso por balão UMA vez, no clique o FanTray abre e a
     /// atualização segue só pelo painel. Em execução simulada, nada é avisado enquanto não houver
@@ -288,7 +288,7 @@ public sealed class TrayController : IDisposable
             _notifiedInstalling = true;
             ShowBalloon("Atualizando o FanTray", $"Instalando a versão {update.AvailableVersion}. O FanTray reabre sozinho em instantes.", H.NotifyIcon.Core.NotificationIcon.Info);
         }
-        if (update.Phase is not (UpdatePhase.Available or UpdatePhase.Error)) return;
+        if (update.Phase is not (UpdatePhase.Available or UpdatePhase.Failed)) return;
         if (update.AvailableVersion is not { } available || available == _notifiedUpdate) return;
         // Com "instalar sozinho" não há balão. O menu da bandeja ganha o item mesmo assim, pelo
         // refresh no OnStatus.

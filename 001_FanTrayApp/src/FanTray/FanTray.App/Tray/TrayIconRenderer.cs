@@ -25,7 +25,7 @@ public static class TrayIconRenderer
 
         using (var dc = visual.RenderOpen())
         {
-            if (content.Shape != TrayIconShape.Dot)
+            if (content.Shape != TrayIconShape.Circle)
             {
                 DrawFittedText(dc, content.Text, brush, size);
             }

@@ -276,7 +276,7 @@ public sealed class DevicesViewModel : ObservableObject
         var device = Editor is null ? null : _connection.Config?.FindDevice(Editor.Id);
         ControlText = status1 is null || device is null ? "" : Labels.Control(status1.Control, device.Type);
         CanChooseControl = status1?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly);
-        _selectedDriven = status1?.Control == DeviceControl.Driven;
+        _selectedDriven = status1?.Control == DeviceControl.FanTray;
         _selectedWritable = status1?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly
             or DeviceControl.NoFanHardware);
         IdentifyHint = Editor?.NeedsIdentification == true && status1 is not null
@@ -305,7 +305,7 @@ public sealed class DevicesViewModel : ObservableObject
                 Fill(ControlOptions, "Nenhum (ligado direto na fonte)",
                     sensors.Where(s => s.Kind == SensorKind.Control));
                 Fill(RpmOptions, "Nenhum (sem fio de RPM)",
-                    sensors.Where(s => s.Kind == SensorKind.Rpm));
+                    sensors.Where(s => s.Kind == SensorKind.Fan));
                 _sensorsLoaded = true;
                 ReloadEditor();
             });

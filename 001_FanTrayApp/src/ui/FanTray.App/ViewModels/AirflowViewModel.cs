@@ -308,7 +308,7 @@ public sealed class AirflowViewModel : ObservableObject
     }
 
     private static IEnumerable<Device> AirflowFans(AppConfig config) =>
-        config.Devices.Where(x => x.Type == DeviceType.Pwm);
+        config.Devices.Where(x => x.Type == DeviceType.Fan);
 
     private void LoadMode()
     {
@@ -432,7 +432,7 @@ public sealed class AirflowViewModel : ObservableObject
         }
 
         Diagram = new CaseDiagramData(
-            d.Devices.Where(x => x.Type == DeviceType.Pwm)
+            d.Devices.Where(x => x.Type == DeviceType.Fan)
                 .SelectMany(x => x.Slots.Select(s => (s, x)))
                 .ToDictionary(
                     p => p.s,

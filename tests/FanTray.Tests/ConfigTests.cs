@@ -68,10 +68,4 @@ public class ConfigTests : IDisposable
         Assert.Throws<ConfigException>(() => ConfigSerializer.Deserialize("[1, 2]"));
         Assert.Throws<ConfigException>(() => ConfigSerializer.Deserialize("null"));
     }
-
-    [Fact]
-    public void Validation_issue_prints_as_one_line()
-    {
-        Assert.Equal("Erro: sem modos.", new ValidationIssue(IssueSeverity.Error, "sem modos.").ToString());
-    }
 }

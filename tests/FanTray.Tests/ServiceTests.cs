@@ -206,10 +206,11 @@ public class ServiceTests : IAsyncLifetime
         // Uma calibração inteira leva ~2 min no simulador: o salvamento da tabela ficou na prova manual.
         var client = await StartAsync();
 
-        await client.RequestAsync(IpcCommands.StartCalibration, Node(new DeviceArgs("rear")));
-        await NextStatus(client, s => s.Procedure is { Kind: ProcedureKind.Calibration, Finished: false });
+        var started = await client.RequestAsync<ServiceStatus>(IpcCommands.StartCalibration, Node(new DeviceArgs("rear")));
         var cancelled = await client.RequestAsync<ServiceStatus>(IpcCommands.CancelProcedure);
 
+        // A resposta já traz a execução recém-criada, ainda não terminada.
+        Assert.Equal(("rear", ProcedureKind.Calibration, false), (started!.Procedure!.DeviceId, started.Procedure.Kind, started.Procedure.Finished));
         Assert.True(cancelled!.Procedure!.Finished);
         Assert.False(cancelled.Procedure.Succeeded);
         Assert.Empty(ConfigSerializer.Deserialize(File.ReadAllText(ConfigPath)).Config.FindDevice("rear")!.Calibration.DutyRpmTable);

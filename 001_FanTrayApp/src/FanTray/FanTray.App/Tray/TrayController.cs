@@ -180,7 +180,9 @@ public sealed class TrayController : IDisposable
         var calibratable = _connection.LastStatus is { Simulated: false };
         var vm = new CalibrationViewModel(_connection, deviceId, name, calibratable,
             _connection.Config?.Safety.CalibrationMaxC ?? new SafetyLimits().CalibrationMaxC);
-        new CalibrationWindow { DataContext = vm, Owner = _panel }.ShowDialog();
+        var window = new CalibrationWindow { DataContext = vm, Owner = _panel };
+        vm.Saved += window.Close;
+        window.ShowDialog();
     }
 
     private async Task SelectModeAsync(string modeId)

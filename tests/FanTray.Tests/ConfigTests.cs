@@ -1,5 +1,6 @@
 using FanTray.Core.Config;
 using FanTray.Core.Model;
+using FanTray.Hardware;
 
 namespace FanTray.Tests;
 
@@ -10,13 +11,7 @@ public class ConfigTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static readonly HardwareBindings Bindings = new(
-        "/t/cpu", "/t/gpu", null, "/t/liquid",
-        new("/t/control/rad", "/t/fan/rad"), new("/t/control/pump", "/t/fan/pump"),
-        new("/t/control/rear", "/t/fan/rear"), new("/t/control/front", "/t/fan/front"),
-        [new("/t/control/gpu", "/t/fan/gpu")], "/t/board");
-
-    private static AppConfig Defaults() => DefaultConfig.Create(Bindings);
+    private static AppConfig Defaults() => DefaultConfig.Create(KnownBindings.Simulated);
 
     [Fact]
     public void Load_without_file_creates_defaults()

@@ -102,10 +102,12 @@ public sealed class IpcServer
 
     private NamedPipeServerStream CreatePipe(bool first)
     {
+        var options = PipeOptions.Asynchronous;
+        if (first) options |= PipeOptions.FirstPipeInstance;
+
         // Fora do Windows não há ACL de pipe: um pipe simples.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, MaxConnections, PipeTransmissionMode.Byte,
-                first ? PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance : PipeOptions.Asynchronous);
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, MaxConnections, PipeTransmissionMode.Byte, options);
 
         var security = new PipeSecurity();
 
@@ -130,9 +132,6 @@ public sealed class IpcServer
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
             PipeAccessRights.FullControl, AccessControlType.Deny));
-
-        var options = PipeOptions.Asynchronous;
-        if (first) options |= PipeOptions.FirstPipeInstance;
 
         return NamedPipeServerStreamAcl.Create(
             PipeName, PipeDirection.InOut, MaxConnections,

@@ -20,7 +20,7 @@ public sealed class SessionAutomation : IDisposable
 {
     private static readonly TimeSpan IdlePeriod = TimeSpan.FromSeconds(10);
     private const int WmHotkey = 0x0312;
-    private const uint ModAlt = 0x1, ModControl = 0x2, ModShift = 0x4, ModWin = 0x8, ModNoRepeat = 0x4000;
+    private const uint ModNoRepeat = 0x4000;
 
     private readonly ServiceConnection _connection;
     private readonly Func<string, Task> _selectMode;
@@ -55,7 +55,7 @@ public sealed class SessionAutomation : IDisposable
         foreach (var (modeId, text) in config.Automations.Hotkeys)
         {
             if (!Hotkey.TryParse(text, out var hotkey) || !TryVirtualKey(hotkey.Key, out var vk)) continue;
-            if (RegisterHotKey(_window.Handle, id, Modifiers(hotkey.Modifiers) | ModNoRepeat, vk))
+            if (RegisterHotKey(_window.Handle, id, (uint)hotkey.Modifiers | ModNoRepeat, vk))
                 _registered[id++] = modeId;
             else
                 failed.Add(hotkey.ToString());
@@ -71,10 +71,6 @@ public sealed class SessionAutomation : IDisposable
             ? (uint)KeyInterop.VirtualKeyFromKey(k) : 0;
         return vk != 0;
     }
-
-    private static uint Modifiers(HotkeyModifiers m) =>
-        (m.HasFlag(HotkeyModifiers.Ctrl) ? ModControl : 0) | (m.HasFlag(HotkeyModifiers.Alt) ? ModAlt : 0)
-        | (m.HasFlag(HotkeyModifiers.Shift) ? ModShift : 0) | (m.HasFlag(HotkeyModifiers.Win) ? ModWin : 0);
 
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {

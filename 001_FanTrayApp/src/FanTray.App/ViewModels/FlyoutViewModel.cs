@@ -13,14 +13,12 @@ namespace FanTray.App.ViewModels;
 /// </summary>
 public sealed class FlyoutViewModel : ObservableObject
 {
-    private readonly Func<string, Task> _selectMode;
     private bool _connected;
     private string _statusText = "";
 
     public FlyoutViewModel(Func<string, Task> selectMode, Action openPanel)
     {
-        _selectMode = selectMode;
-        SelectModeCommand = new RelayCommand(async p => await _selectMode((string)p!), p => p is string && _connected);
+        SelectModeCommand = new RelayCommand(async p => await selectMode((string)p!), p => p is string && _connected);
         OpenPanelCommand = new RelayCommand(_ => openPanel());
     }
 
@@ -34,12 +32,11 @@ public sealed class FlyoutViewModel : ObservableObject
     public ICommand SelectModeCommand { get; }
     public ICommand OpenPanelCommand { get; }
 
-    public bool Connected { get => _connected; private set => Set(ref _connected, value); }
     public string StatusText { get => _statusText; private set => Set(ref _statusText, value); }
 
     public void SetDisconnected()
     {
-        Connected = false;
+        _connected = false;
         StatusText = "O serviço FanTray não está rodando. Tentando reconectar…";
         Cpu.Clear();
         Gpu.Clear();
@@ -65,9 +62,9 @@ public sealed class FlyoutViewModel : ObservableObject
 
     public void Update(ServiceStatus status, AppConfig? config, LiveHistory history)
     {
-        if (!Connected)
+        if (!_connected)
         {
-            Connected = true;
+            _connected = true;
             CommandManager.InvalidateRequerySuggested();
         }
         var engine = status.Engine;

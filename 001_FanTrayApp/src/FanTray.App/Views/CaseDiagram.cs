@@ -167,7 +167,7 @@ public sealed class CaseDiagram : FrameworkElement
         CaseSlot.Bottom1 => (new Point(b.Left + b.Width * 0.25, b.Bottom), new Vector(0, -1)),
         CaseSlot.Bottom2 => (new Point(b.Left + b.Width * 0.50, b.Bottom), new Vector(0, -1)),
         CaseSlot.Side1 => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.38), new Vector(0, 1)),
-        _ /* BottomGpuB */ => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.82), new Vector(0, -1)),
+        _ /* Side2 */ => (new Point(b.Left + b.Width * 0.35, b.Top + b.Height * 0.82), new Vector(0, -1)),
     };
 
     private static void Arrow(DrawingContext dc, Point from, Vector dir, double length, Color color)

@@ -65,8 +65,8 @@ public static class AirflowAnalyzer
 
         var intake = fans.Where(f => f.Direction == AirDirection.Intake).Sum(f => f.Cfm);
         var exhaust = fans.Where(f => f.Direction == AirDirection.Exhaust).Sum(f => f.Cfm);
-        var larger = Math.Max(intake, exhaust);
-        var balance = larger > 0 ? (intake - exhaust) / larger * 100f : 0f;
+        var report = new AirflowReport(fans, intake, exhaust, PressureKind.Balanced, warnings);
+        var balance = report.BalancePercent;
         var pressure = Math.Abs(balance) < BalancedPercent ? PressureKind.Balanced
             : balance > 0 ? PressureKind.Positive : PressureKind.Negative;
 
@@ -80,6 +80,6 @@ public static class AirflowAnalyzer
             warnings.Add(new AirflowWarning(AirflowWarningCode.NegativePressure,
                 "Sai mais ar do que entra: a poeira entra pelas frestas sem filtro."));
 
-        return new AirflowReport(fans, intake, exhaust, pressure, warnings);
+        return report with { Pressure = pressure };
     }
 }

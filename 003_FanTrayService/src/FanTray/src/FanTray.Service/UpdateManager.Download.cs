@@ -193,9 +193,7 @@ public sealed partial class UpdateManager
         try
         {
             // Sessões com a interface aberta: reabertas depois da instalação.
-            var sessions = Process.GetProcessesByName("FanTray")
-                .Select(p => { using (p) return p.SessionId; })
-                .Distinct().ToList();
+            var sessions = InterfaceSessions().Distinct().ToList();
             File.WriteAllText(pendingPath, JsonSerializer.Serialize(
                 new PendingUpdate(CurrentVersion, UpdateVersion.Normalize(manifest.Version), DateTimeOffset.UtcNow, sessions),
                 ConfigSerializer.Options));

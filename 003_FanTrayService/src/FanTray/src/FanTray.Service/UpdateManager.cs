@@ -230,6 +230,10 @@ public sealed partial class UpdateManager : BackgroundService, IDisposable
         return UpdateVerifier.InstallerMatches(stream, manifest);
     }
 
+    /// <summary>Sessões em que a interface (FanTray.exe) está aberta.</summary>
+    static IEnumerable<int> InterfaceSessions() =>
+        Process.GetProcessesByName("FanTray").Select(p => { using (p) return p.SessionId; });
+
     void ReopenInterface(IReadOnlyList<int> sessions)
     {
         if (_options.Simulated || sessions.Count == 0) return;
@@ -237,9 +241,7 @@ public sealed partial class UpdateManager : BackgroundService, IDisposable
         var app = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "App", "FanTray.exe"));
         if (!File.Exists(app)) return;
 
-        var running = Process.GetProcessesByName("FanTray")
-            .Select(p => { using (p) return p.SessionId; })
-            .ToHashSet();
+        var running = InterfaceSessions().ToHashSet();
         foreach (var session in sessions.Where(s => !running.Contains(s)))
         {
             try

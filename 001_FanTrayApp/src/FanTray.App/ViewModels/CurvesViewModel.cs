@@ -52,6 +52,7 @@ public sealed partial class CurvesViewModel : ObservableObject
     private string _zeroBelow = "";
     private bool _connected;
     private bool _busy;
+    private int _edits;
     private bool _sensorsLoaded;
     private bool _loading;
     private bool _messageIsError;
@@ -380,6 +381,7 @@ public sealed partial class CurvesViewModel : ObservableObject
     {
         if (_modeId is null || _groupId is null) return;
         _dirty.Add((_modeId, _groupId));
+        _edits++;
         Raise(nameof(ZeroRpmBelowCValue));
         Message = null;
         Validate();
@@ -418,6 +420,7 @@ public sealed partial class CurvesViewModel : ObservableObject
     {
         if (_draft is null) return;
         var keys = _dirty.ToList();
+        var edits = _edits;
         var curves = keys.Select(k => (k, curve: _draft.FindMode(k.Mode)!.Curves[k.Group].Clone())).ToList();
 
         // O serviço aplica as curvas sobre o config dele. Assim a GUI nunca
@@ -429,7 +432,8 @@ public sealed partial class CurvesViewModel : ObservableObject
                 foreach (var (key, curve) in curves)
                     if (config.FindMode(key.Mode) is { } mode) mode.Curves[key.Group] = curve;
             });
-            foreach (var key in keys) _dirty.Remove(key);
+            // Edição feita durante o salvamento: o rascunho segue "não salvo" e o recarregamento não o sobrescreve.
+            if (_edits == edits) foreach (var key in keys) _dirty.Remove(key);
             AfterSave("Curvas salvas. O serviço já está usando.");
         });
     }

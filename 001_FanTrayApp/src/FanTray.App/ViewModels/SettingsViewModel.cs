@@ -321,8 +321,16 @@ public sealed class SettingsViewModel : ObservableObject
                 Conflitos: {string.Join(" | ", status.Conflicts)}
 
                 """;
-            await File.WriteAllTextAsync(dialog.FileName,
-                report + extra + "\nSuporte: QuaraTo — quarato.com.br\n");
+            try
+            {
+                await File.WriteAllTextAsync(dialog.FileName,
+                    report + extra + "\nSuporte: QuaraTo — quarato.com.br\n");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                await Ui(() => Show("Não foi possível salvar o arquivo: " + ex.Message, error: true));
+                return;
+            }
             await Ui(() => Show($"Relatório salvo em {dialog.FileName}. Envie para o suporte se precisar de ajuda.", error: false));
         });
     }
@@ -397,6 +405,8 @@ public sealed class SettingsViewModel : ObservableObject
 
     private async System.Threading.Tasks.Task RunAsync(Func<System.Threading.Tasks.Task> action)
     {
+        _busy = true;
+        CommandManager.InvalidateRequerySuggested();
         try
         {
             await action();
@@ -412,6 +422,11 @@ public sealed class SettingsViewModel : ObservableObject
         catch (System.ComponentModel.Win32Exception)
         {
             await Ui(() => Show("Atualização cancelada.", error: false));
+        }
+        finally
+        {
+            _busy = false;
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 

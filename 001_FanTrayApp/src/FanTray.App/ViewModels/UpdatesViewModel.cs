@@ -164,6 +164,9 @@ public sealed class UpdatesViewModel : ObservableObject
 
     private async Task SendAsync(string command)
     {
+        _busy = true;
+        Error = "";
+        CommandManager.InvalidateRequerySuggested();
         try
         {
             var node = await _connection.RequestAsync(command);
@@ -174,6 +177,11 @@ public sealed class UpdatesViewModel : ObservableObject
         catch (Exception ex)
         {
             await Ui(() => Error = ex.Message);
+        }
+        finally
+        {
+            _busy = false;
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 

@@ -58,6 +58,7 @@ public sealed class DevicesViewModel : ObservableObject
     private bool _messageIsError;
     private bool _connected;
     private bool _busy;
+    private string? _identifyingId;
     private bool _sensorsLoaded;
     private string _liveText = "";
     private string _pendingTitle = "";
@@ -284,11 +285,13 @@ public sealed class DevicesViewModel : ObservableObject
 
         // A finished identification procedure: reflect it and free the buttons.
         if (status.Procedure is { Kind: ProcedureKind.Identify } proc
-            && proc.DeviceId == Editor?.Id
+            && proc.DeviceId == _identifyingId
             && _busy)
         {
             Show(proc.Finished ? proc.Error ?? $"Pronto. Achou a \"{proc.DeviceName}\"?" : proc.Message, proc.Error is not null);
-            if (proc.Finished) _busy = false;
+            if (!proc.Finished) return;
+            (_busy, _identifyingId) = (false, null);
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -401,6 +404,7 @@ public sealed class DevicesViewModel : ObservableObject
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 SetConfig(_connection.Config!);   // re-load, re-baseline
+                ReloadEditor();                   // SetConfig keeps this device's dirty editor
                 Show("Salvo." + (hardwareChanged ? " A calibração antiga foi apagada porque o header mudou." : "")
                      + (warnings.Count > 0 ? " Avisos: " + string.Join(" ", warnings) : ""), false);
             });
@@ -423,6 +427,7 @@ public sealed class DevicesViewModel : ObservableObject
     {
         if (Editor is not { } editor) return;
         _busy = true;
+        _identifyingId = editor.Id;
         Show(editor.NeedsIdentification
             ? "Girando esta fan a 100 % por 6 s — olhe dentro do gabinete qual acelerou…"
             : $"\"{editor.Name}\" a 100 % por 3 s, as demais a 30 %…", false);

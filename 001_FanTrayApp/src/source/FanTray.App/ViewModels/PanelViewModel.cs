@@ -360,7 +360,8 @@ public sealed class PanelViewModel : ObservableObject
             var readings = IpcProtocol.FromNode<List<SensorReading>>(node) ?? [];
             var grouped = readings.GroupBy(r => r.HardwareName).ToList();
             if (!grouped.Select(g => g.Key).SequenceEqual(SensorGroups.Select(g => g.Title))
-                || grouped.Sum(g => g.Count()) != SensorGroups.Sum(g => g.Rows.Count))
+                || grouped.Sum(g => g.Count()) != SensorGroups.Sum(g => g.Rows.Count)
+                || !SensorGroups.SelectMany(g => g.Rows).Select(r => r.Id).ToHashSet().SetEquals(readings.Select(r => r.Id)))
             {
                 SensorGroups.Clear();
                 foreach (var hardware in grouped)

@@ -65,6 +65,12 @@ public sealed class IpcServer
                 await pipe.DisposeAsync().ConfigureAwait(false);
                 break;
             }
+            catch (IOException)
+            {
+                // A UI fechou antes de a conexão se completar: descarta e espera a próxima.
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                continue;
+            }
 
             var connection = new Connection(pipe);
             _connections[connection] = 0;

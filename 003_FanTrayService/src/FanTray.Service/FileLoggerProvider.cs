@@ -68,6 +68,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
                 if (_writer is null || today != _day)
                 {
                     _writer?.Dispose();
+                    _writer = null;
                     _day = today;
                     // Serviço e simulação podem rodar ao mesmo tempo — arquivo por usuário quando o
                     // arquivo do dia pertence ao outro processo.

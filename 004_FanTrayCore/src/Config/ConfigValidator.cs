@@ -250,7 +250,7 @@ public static partial class ConfigValidator
                 Error($"ponto {i + 1}: as temperaturas precisam estar em ordem crescente, sem repetir.");
             }
         }
-        if (issues.Count > 0)
+        if (issues.Any(i => i.Severity == IssueSeverity.Error))
         {
             return issues;
         }

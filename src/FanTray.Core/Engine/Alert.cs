@@ -1,6 +1,6 @@
 namespace FanTray.Core.Engine;
 
-/// <summary>Recommendations from the engine in addition to a profile (FR-018/019).</summary>
+/// <summary>An alert raised by the engine: what happened, how serious, and the device or group it concerns.</summary>
 public sealed record Alert(
     AlertCode Code,
     AlertSeverity Severity,

@@ -6,12 +6,12 @@ namespace FanTray.Core.Hardware;
 
 /// <summary>
 /// Given the full sensor inventory, picks one main temperature sensor per zone and
-/// the actuable fans (those with a writable control). Independent of HardwareMonitor:
+/// the actuable fans (those with a writable control). Independent of LibreHardwareMonitor:
 /// it works on plain DTOs, so it is testable without real hardware.
 /// </summary>
 public static class HardwareDiscovery
 {
-    // Name priority within each zone. Matching is by exact name (FR-003), not "first
+    // Name priority within each zone. Matching is by exact name, not "first
     // sensor of the hardware", which caused false CPU readings.
     private static readonly string[] CpuNames =
     {
@@ -35,7 +35,7 @@ public static class HardwareDiscovery
 
         // Prefer a GPU with a writable control, and a non-Intel one over Intel. Without
         // that, a machine with several GPUs would read whichever happens to come first
-        // in HardwareMonitor's list.
+        // in LibreHardwareMonitor's list.
         var gpuTemps = sensors
             .Where(s => s.Source == SensorSource.Gpu)
             .Select(s => s.HardwareName)
@@ -53,7 +53,7 @@ public static class HardwareDiscovery
         var gpuHotSpot = ByName(gpuTemps, HotSpotNames);
         // The liquid temperature is found by an explicit word in the name, among all
         // temperature sensors.
-        var gpuLiquid = temps.FirstOrDefault(s =>
+        var liquidTemp = temps.FirstOrDefault(s =>
             LiquidWords.Any(w => s.Name.Contains(w, StringComparison.OrdinalIgnoreCase)));
         var boardTemp = ByName(boardTemps, BoardNames);
         var allFans = sensors.Where(s => s.Kind == SensorKind.Fan).ToList();
@@ -77,7 +77,7 @@ public static class HardwareDiscovery
         }
 
         return new DiscoveredHardware(
-            cpuTemp?.Id, gpuTemp?.Id, gpuHotSpot?.Id, gpuLiquid?.Id, boardTemp?.Id, fans);
+            cpuTemp?.Id, gpuTemp?.Id, gpuHotSpot?.Id, liquidTemp?.Id, boardTemp?.Id, fans);
     }
 
     public static string RpmIdFor(string controlId)
@@ -100,7 +100,7 @@ public static class HardwareDiscovery
 
     /// <summary>
     /// The best candidate for the first matching name in the priority list:
-    /// an exact match, without regex interpretation — FR-003.
+    /// an exact match, without regex interpretation.
     /// </summary>
     private static SensorInfo? ByName(List<SensorInfo> candidates, string[] names)
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace FanTray.Core.Hardware;
 
-/// <summary>Abstraction over HardwareMonitor, so the rest of the app does not depend on it.</summary>
+/// <summary>Abstraction over LibreHardwareMonitor, so the rest of the app does not depend on it.</summary>
 public interface IHardwareBackend : IDisposable
 {
     IReadOnlyList<SensorInfo> ListSensors();
@@ -21,13 +21,13 @@ public interface IHardwareBackend : IDisposable
     void Refresh();
 
     /// <summary>
-    /// Loads and power (FR-102), in percent and watts. Separate from ListSensors.
+    /// Loads and power, in percent and watts. Separate from ListSensors.
     /// Backends without these metrics keep the default, which reports them all as absent.
     /// </summary>
     SystemUsage ReadUsage() => SystemUsage.Empty;
 
     /// <summary>
-    /// Whether writes affect the hardware. False in dry mode (FR-020), while discovery
+    /// Whether writes affect the hardware. False in dry mode, while discovery
     /// and reading still work.
     /// </summary>
     bool WritesEnabled { get; }

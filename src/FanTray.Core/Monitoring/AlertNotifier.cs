@@ -10,7 +10,7 @@ namespace FanTray.Core.Monitoring;
 public sealed record NotifiableAlert(string Key, string Title, string Message, bool Critical);
 
 /// <summary>
-/// The notification switches of <see cref="UiState.Notifications"/>. Built-in defaults are all on —
+/// The notification switches of <see cref="AppConfig.Notifications"/>. Built-in defaults are all on —
 /// the dashboard persists them, and this object is what it persists.
 /// </summary>
 public sealed class NotificationPreferences

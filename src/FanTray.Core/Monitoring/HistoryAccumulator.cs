@@ -39,8 +39,8 @@ public static class HistoryKeys
 }
 
 /// <summary>
-/// Collects snapshots during one minute and yields their per-key means, so a <c>historia-60s.json</c>
-/// row carries 60 s averages and never a single refresh (contract).
+/// Collects snapshots between two history writes and yields their per-key means, so a <c>history.bin</c>
+/// row carries averages and never a single refresh (contract).
 /// </summary>
 public sealed class HistoryAccumulator
 {
@@ -57,10 +57,10 @@ public sealed class HistoryAccumulator
         }
     }
 
-    /// <summary>True when nothing was collected (the dashboard disconnected all minute).</summary>
+    /// <summary>True when nothing was collected (no snapshot since the last write).</summary>
     public bool IsEmpty => _values.Count == 0;
 
-    /// <summary>Returns the per-key means and starts a new minute. Empty input → empty output.</summary>
+    /// <summary>Returns the per-key means and starts a new interval. Empty input → empty output.</summary>
     public Dictionary<string, float> Take()
     {
         var means = _values.ToDictionary(kv => kv.Key, kv => (float)(kv.Value.Sum / kv.Value.Count));

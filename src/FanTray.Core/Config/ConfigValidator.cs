@@ -15,7 +15,7 @@ public static partial class ConfigValidator
         void Error(string m) => issues.Add(new ValidationIssue(IssueSeverity.Error, m));
         void Warning(string m) => issues.Add(new ValidationIssue(IssueSeverity.Warning, m));
 
-        if (config.Version != 1)
+        if (config.Version != AppConfig.CurrentVersion)
         {
             Error($"Versão da configuração {config.Version} diferente da atual (1).");
         }
@@ -44,7 +44,7 @@ public static partial class ConfigValidator
             {
                 Error($"Dispositivo \"{device.Name}\": tamanho {device.SizeMm} mm fora do esperado.");
             }
-            if (device.Calibration.MinSpinDuty is { } minSpin and (< 0 or > 100))
+            if (device.Calibration.MinSpinDuty is < 0 or > 100)
             {
                 Error($"Dispositivo \"{device.Name}\": mínimo de giro fora de 0–100 %.");
             }

@@ -48,7 +48,7 @@ public sealed class CalibrationRun : IManualProcedure
     /// <summary>Readings of the current step; the last one is the step's measurement.</summary>
     private readonly List<float> _readings = new();
 
-    private static readonly System.Globalization.CultureInfo PtBr = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+    private static readonly CultureInfo PtBr = CultureInfo.GetCultureInfo("pt-BR");
 
     private Phase _phase = Phase.SpinUp;
 
@@ -174,7 +174,7 @@ public sealed class CalibrationRun : IManualProcedure
                 _maxRpm = measured;
                 if (measured < StopThreshold)
                 {
-                    Fail($"\"{_device.Name}\" não girou a {100:F0} % ({measured:F0} rpm). Verifique o header e o cabo.");
+                    Fail($"\"{_device.Name}\" não girou a 100 % ({measured:F0} rpm). Verifique o header e o cabo.");
                     return;
                 }
                 _points.Add(new DutyRpmPoint(100, measured));

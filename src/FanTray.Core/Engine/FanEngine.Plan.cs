@@ -192,11 +192,11 @@ public sealed partial class FanEngine
         var now = _time.GetUtcNow();
         var read = _hw.ReadDuty(id);
 
-        var sensorReset = _guard.Check(id, read, now) ||
+        var forceWrite = _guard.Check(id, read, now) ||
                           // Sem leitura de volta, mudanças feitas por fora não aparecem:
                           // a escrita é refeita de tempos em tempos.
-                          (read is null && _writtenAt.TryGetValue(id, out var last) &&
-                           now - last >= ReassertEvery);
+                          (read is null && _writtenAt.TryGetValue(id, out var lastWriteAt) &&
+                           now - lastWriteAt >= ReassertEvery);
 
         if (_guard.IsContested(id, now))
             alerts.Add(new Alert(AlertCode.ExternalControl, AlertSeverity.Warning,
@@ -204,9 +204,9 @@ public sealed partial class FanEngine
                 "Feche outros controladores de fan (AI Suite, Armoury Crate, Fan Control, MSI Afterburner…).", device.Id));
 
         // Só manda se MUDOU (write threshold), se chegou a 0 ou 100 %, ou se a fan foi mexida por fora.
-        if (!sensorReset && _written.TryGetValue(id, out var last2) &&
-            Math.Abs(duty - last2) < WriteThreshold &&
-            !(duty == 0 && last2 != 0) && !(duty == 100 && last2 != 100))
+        if (!forceWrite && _written.TryGetValue(id, out var lastDuty) &&
+            Math.Abs(duty - lastDuty) < WriteThreshold &&
+            !(duty == 0 && lastDuty != 0) && !(duty == 100 && lastDuty != 100))
             return;
 
         if (_hw.SetDuty(id, duty))
@@ -323,7 +323,7 @@ public sealed partial class FanEngine
 
         var devices = _config.Devices.Select(d => new DeviceStatus(
             d.Id, d.Name,
-            d.ControlId is { } writtenId && _written.TryGetValue(writtenId, out var duty) ? duty : (float?)null,
+            d.ControlId is { } writtenId && _written.TryGetValue(writtenId, out var duty) ? duty : null,
             d.RpmSensorId is { } rpmId ? cycle.Rpm(rpmId) : null,
             d.ControlId is { } readId ? _hw.ReadDuty(readId) : null,
             ControlOf(d))).ToList();

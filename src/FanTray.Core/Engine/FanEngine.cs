@@ -151,7 +151,7 @@ public sealed partial class FanEngine : IDisposable
             // Cada dispositivo passa pelo seu mínimo de giro; quem não tem velocidade avulsa
             // (e toda bomba) tem o RPM conferido.
             var plan = new Dictionary<string, float>();
-            var pumpSilenced = false;
+            var pumpFailed = false;
             foreach (var result in groupResults)
             {
                 foreach (var device in result.Devices)
@@ -159,7 +159,7 @@ public sealed partial class FanEngine : IDisposable
                     var duty = DeviceDuty(device, result.Duty, safety);
                     plan[device.Id] = duty;
                     if (!_overrides.ContainsKey(device.Id) || device.Type == DeviceType.Pump)
-                        pumpSilenced |= Monitor(device, cycle, safety, dt, alerts);
+                        pumpFailed |= Monitor(device, cycle, safety, dt, alerts);
                 }
             }
 
@@ -178,7 +178,7 @@ public sealed partial class FanEngine : IDisposable
                 state.StalledSeconds = 0;
             }
 
-            if (pumpSilenced)
+            if (pumpFailed)
                 foreach (var result in groupResults.Where(r => r.IsRadiator || r.IsPump))
                     ForceGroup(result, plan, AlertCode.PumpFailure);
 
@@ -191,13 +191,13 @@ public sealed partial class FanEngine : IDisposable
             foreach (var (deviceId, duty) in plan)
                 Write(_config.FindDevice(deviceId)!, duty, alerts);
 
-            var needsButton = _config.Devices.Count(d => d.NeedsIdentification && d.IsControllable);
-            if (needsButton > 0)
+            var unidentifiedCount = _config.Devices.Count(d => d.NeedsIdentification && d.IsControllable);
+            if (unidentifiedCount > 0)
             {
                 alerts.Add(new Alert(AlertCode.NeedsIdentification, AlertSeverity.Info,
-                    (needsButton == 1
+                    (unidentifiedCount == 1
                         ? "1 fan da placa-mãe ainda não foi identificada e segue a BIOS."
-                        : $"{needsButton} fans da placa-mãe ainda não foram identificadas e seguem a BIOS.")
+                        : $"{unidentifiedCount} fans da placa-mãe ainda não foram identificadas e seguem a BIOS.")
                     + " Abra Dispositivos e diga o que está ligado em cada conector para o FanTray controlar."));
             }
 

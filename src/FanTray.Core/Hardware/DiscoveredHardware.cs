@@ -30,18 +30,14 @@ public sealed record DiscoveredHardware(
 
     public HardwareBindings ToBindings()
     {
-        var cpu = CpuTemperatureId;
-        var gpu = GpuTemperatureId;
-        var gpuHotSpot = GpuHotSpotId;
-        var liquid = LiquidTemperatureId;
+        var radiatorFans = HardwareBindings.NoHeader;
         var pump = HardwareBindings.NoHeader;
-        var radiator = HardwareBindings.NoHeader;
-        var caseIntake = HardwareBindings.NoHeader;
-        var caseExhaust = HardwareBindings.NoHeader;
-        var nothingConnected = new List<HeaderBinding>();
-        nothingConnected.AddRange(GpuFans.Select(f => new HeaderBinding(f.ControlId, f.RpmSensorId)));
+        var rearExhaust = HardwareBindings.NoHeader;
+        var frontIntake = HardwareBindings.NoHeader;
+        var gpuFans = new List<HeaderBinding>();
+        gpuFans.AddRange(GpuFans.Select(f => new HeaderBinding(f.ControlId, f.RpmSensorId)));
 
-        IReadOnlyList<HeaderBinding> also = nothingConnected.AsReadOnly();
-        return new(cpu, gpu, gpuHotSpot, liquid, pump, radiator, caseIntake, caseExhaust, also, MotherboardTemperatureId);
+        return new(CpuTemperatureId, GpuTemperatureId, GpuHotSpotId, LiquidTemperatureId,
+            radiatorFans, pump, rearExhaust, frontIntake, gpuFans.AsReadOnly(), MotherboardTemperatureId);
     }
 }

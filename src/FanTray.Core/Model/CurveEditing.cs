@@ -37,7 +37,7 @@ public static class CurveEditing
         var snappedTemperature = rightBound < leftBound
             ? points[index].TemperatureC
             : Math.Clamp(MathF.Round(temperatureC), MathF.Ceiling(leftBound), MathF.Floor(rightBound));
-        var snappedDuty = Math.Clamp(MathF.Round(duty), 0f, MaxTemperatureC);
+        var snappedDuty = Math.Clamp(MathF.Round(duty), 0f, 100f);
 
         var moved = points.ToList();
         moved[index] = new CurvePoint(snappedTemperature, snappedDuty);

@@ -297,7 +297,7 @@ public static class DefaultConfig
             cpu = [.. hw.CpuSources()];
         }
         List<string> gpuSources = hw.GpuTemperatureId is { } gpuId ? [gpuId] : cpu;
-        var mode = new Mode
+        return new Mode
         {
             Id = id,
             Name = name,
@@ -317,7 +317,6 @@ public static class DefaultConfig
                 ["gpu"] = Curve(gpu, gpuSources, hysteresis, gpuZeroRpm),
             },
         };
-        return mode;
     }
 
     /// <summary>zeroRpm: fan de placa de vídeo que pode parar abaixo de 50 °C.</summary>

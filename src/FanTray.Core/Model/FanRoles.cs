@@ -72,7 +72,7 @@ public static class FanRoles
             FanRole.Pump => "pump",
             FanRole.CaseIntake => "case-intake",
             FanRole.CaseExhaust => "case-exhaust",
-            _ => (string?)null
+            _ => null
         };
         var targetGroup = structuralGroupId is null ? null : config.FindGroup(structuralGroupId);
         if (structuralGroupId is not null && targetGroup is null)

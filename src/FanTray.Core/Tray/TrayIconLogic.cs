@@ -123,7 +123,7 @@ public static class TrayIconLogic
         void Temp(string label, string? id)
         {
             if (id is not null && state.Temperatures.TryGetValue(id, out var t) && t is float value)
-                parts.Add($"{label} {Math.Round((double)value).ToString("F0", PtBr)} °C");
+                parts.Add($"{label} {Math.Round(value).ToString("F0", PtBr)} °C");
         }
 
         Temp("CPU", config.Sensors.CpuTemperatureId);

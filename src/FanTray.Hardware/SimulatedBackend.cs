@@ -85,10 +85,10 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
 
         foreach (SimFan fan in _fans)
         {
-            string by = fan.Source == SensorSource.Gpu ? "Simulated GPU" : "Simulated SuperIO";
-            sensors.Add(new SensorInfo(fan.RpmId, fan.Name, SensorKind.Fan, fan.Source, false, by));
+            string hardwareName = fan.Source == SensorSource.Gpu ? "Simulated GPU" : "Simulated SuperIO";
+            sensors.Add(new SensorInfo(fan.RpmId, fan.Name, SensorKind.Fan, fan.Source, false, hardwareName));
             sensors.Add(new SensorInfo(fan.ControlId, fan.Name + " Control", SensorKind.Control, fan.Source,
-                fan.Role != SimFanRole.Gpu || _gpuControllable, by));
+                fan.Role != SimFanRole.Gpu || _gpuControllable, hardwareName));
         }
 
         _sensors = sensors;
@@ -148,7 +148,7 @@ public sealed class SimulatedBackend : IHardwareBackend, IDisposable, IDiagnosti
             if (fan.Role == SimFanRole.Gpu && !_gpuControllable)
                 return false;
 
-            fan.ManualDuty = (float)Math.Clamp(percent, 0, 100);
+            fan.ManualDuty = Math.Clamp(percent, 0, 100);
             return true;
         }
     }

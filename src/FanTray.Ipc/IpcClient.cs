@@ -57,7 +57,7 @@ public sealed class IpcClient : IAsyncDisposable
         try
         {
             var line = System.Text.Json.JsonSerializer.Serialize(
-                new IpcMessage { Kind = "request", Id = id, Name = command, Data = data },
+                new IpcMessage { Kind = IpcMessageKind.Request, Id = id, Name = command, Data = data },
                 IpcProtocol.Json);
             await _writeLock.WaitAsync(ct).ConfigureAwait(false);
             try
@@ -84,13 +84,13 @@ public sealed class IpcClient : IAsyncDisposable
         => IpcProtocol.FromNode<T>(await RequestAsync(command, data, timeout, ct).ConfigureAwait(false));
 
     public Task<ServiceStatus?> GetStatusAsync(CancellationToken ct = default)
-        => RequestAsync<ServiceStatus>("getStatus", null, default, ct);
+        => RequestAsync<ServiceStatus>(IpcCommands.GetStatus, null, default, ct);
 
     public Task<ServiceStatus?> SetModeAsync(string modeId, CancellationToken ct = default)
-        => RequestAsync<ServiceStatus>("setMode", IpcProtocol.ToNode(new SetModeArgs(modeId)), default, ct);
+        => RequestAsync<ServiceStatus>(IpcCommands.SetMode, IpcProtocol.ToNode(new SetModeArgs(modeId)), default, ct);
 
     public Task SubscribeAsync(CancellationToken ct = default)
-        => RequestAsync("subscribe", null, default, ct);
+        => RequestAsync(IpcCommands.Subscribe, null, default, ct);
 
     private async Task ReadLoopAsync()
     {
@@ -112,10 +112,10 @@ public sealed class IpcClient : IAsyncDisposable
                 }
                 if (message is null) continue;
 
-                if (message.Kind == "response"
+                if (message.Kind == IpcMessageKind.Response
                     && _pending.TryGetValue(message.Id, out var tcs))
                     tcs.TrySetResult(message);
-                else if (message.Kind == "event" && message.Name is { } evt)
+                else if (message.Kind == IpcMessageKind.Event && message.Name is { } evt)
                     EventReceived?.Invoke(evt, message.Data);
             }
         }

@@ -4,7 +4,7 @@ namespace FanTray.Ipc;
 
 public sealed class IpcMessage
 {
-    public string Kind { get; set; } = "request"; // request | response | event
+    public string Kind { get; set; } = IpcMessageKind.Request; // request | response | event
     public int Id { get; set; }
     public string? Name { get; set; }
     public bool Ok { get; set; }
@@ -18,6 +18,6 @@ public sealed record CurveArgs(string ModeId, string GroupId);
 public sealed record IdleArgs(double Seconds);
 public sealed record HistoryArgs(int Minutes, int MaxPoints = 600);
 
-/// <summary>Snapshot do modo automático (ADR-11), presente no status emitido pelo serviço.</summary>
+/// <summary>Snapshot do modo automático, presente no status emitido pelo serviço.</summary>
 public sealed record AutomationStatus(
     string ManualModeId, string? RuleModeId, string Reason, string? PausedReason, bool IdleKnown);

@@ -4,9 +4,9 @@ using System.Text.Json.Nodes;
 namespace FanTray.Ipc;
 
 /// <summary>
-/// Protocolo de IPC (ADR-04): mensagens JSON delimitadas por linha sobre um named pipe
-/// full-duplex. Mensagens não solicitadas (ACK de ventilação, preempção) usam Kind = "event".
-/// O modo automático é mantido pelo processo de UI (perfil de inatividade, ADR-11) e entra
+/// Protocolo de IPC: mensagens JSON delimitadas por linha sobre um named pipe
+/// full-duplex. Mensagens não solicitadas (o status) usam Kind = "event".
+/// O modo automático é mantido pelo processo de UI (perfil de inatividade) e entra
 /// em vigor por setMode.
 /// </summary>
 public static class IpcProtocol
@@ -14,7 +14,7 @@ public static class IpcProtocol
     public const string RealPipeName = "FanTray";
     public const string SimulatedPipeName = "FanTray.Simulated";
 
-    /// <summary>Limite por mensagem: rejeita antes de buffer descontrolado (MAX_MESSAGE_SIZE do prior art).</summary>
+    /// <summary>Limite por mensagem: rejeita antes de buffer descontrolado.</summary>
     public const int MaxMessageChars = 1024 * 1024;
 
     public static string PipeName(bool simulated)

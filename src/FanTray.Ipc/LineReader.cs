@@ -13,7 +13,7 @@ internal sealed class LineReader
     private readonly char[] _buffer;
     private int _pos, _len;
 
-    public LineReader(Stream stream, int maxChars = 1 << 20)
+    public LineReader(Stream stream, int maxChars = IpcProtocol.MaxMessageChars)
     {
         MaxChars = maxChars;
         _reader = new StreamReader(stream, new UTF8Encoding(false), false, 4096, leaveOpen: true);

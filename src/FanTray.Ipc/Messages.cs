@@ -15,7 +15,7 @@ public sealed record SaveConfigResult(IReadOnlyList<string> Warnings);
 /// <summary>Result of a Diagnostics command: a text report.</summary>
 public sealed record DiagnosticsResult(string Report);
 
-/// <summary>Full service status returned by StatusRequest. <see cref="Procedure"/>
+/// <summary>Full service status returned by getStatus. <see cref="Procedure"/>
 /// is null when no procedure is running/resident.</summary>
 public sealed record ServiceStatus(
     EngineState Engine,
@@ -30,7 +30,7 @@ public sealed record ServiceStatus(
     SystemUsage? Usage = null,
     UpdateStatus? Update = null);
 
-/// <summary>Thrown when a request carried an unknown type or was malformed.</summary>
+/// <summary>A command that failed, with the message that goes back to the client; IpcClient throws it when a response is not ok.</summary>
 public sealed class IpcCommandException : System.Exception
 {
     public IpcCommandException(string message) : base(message) { }

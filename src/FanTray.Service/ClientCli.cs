@@ -61,20 +61,20 @@ public static class ClientCli
                         // Envia o arquivo ao serviço, que valida e aplica a configuração.
                         var imported = ConfigSerializer.Deserialize(File.ReadAllText(args[2], Encoding.UTF8));
                         var resultNode = await client.RequestAsync(
-                            "saveConfig", JsonNode.Parse(ConfigSerializer.Serialize(imported.Config)));
+                            IpcCommands.SaveConfig, JsonNode.Parse(ConfigSerializer.Serialize(imported.Config)));
                         var result = IpcProtocol.FromNode<SaveConfigResult>(resultNode);
                         foreach (var warning in result?.Warnings ?? [])
                             Console.WriteLine($"Aviso: {warning}");
                         Console.WriteLine("Configuração aplicada e salva pelo serviço.");
                         return 0;
                     }
-                    var node = await client.RequestAsync("getConfig");
+                    var node = await client.RequestAsync(IpcCommands.GetConfig);
                     Console.WriteLine(node?.ToJsonString(ConfigSerializer.Options));
                     return 0;
                 }
                 case "diagnostics":
                 {
-                    var diag = await client.RequestAsync<DiagnosticsResult>("getDiagnostics");
+                    var diag = await client.RequestAsync<DiagnosticsResult>(IpcCommands.GetDiagnostics);
                     Console.WriteLine(diag?.Report);
                     return 0;
                 }
@@ -82,13 +82,13 @@ public static class ClientCli
                 case "identify":
                 {
                     if (args.Count <= 1) goto default;
-                    return await RunProcedureAsync(client, command == "calibrate" ? "startCalibration" : "identify", args[1]);
+                    return await RunProcedureAsync(client, command == "calibrate" ? IpcCommands.StartCalibration : IpcCommands.Identify, args[1]);
                 }
                 case "update":
                 {
                     if (args.Count > 1 && args[1] is "check" or "install")
                     {
-                        await client.RequestAsync(args[1] == "check" ? "checkUpdate" : "installUpdate");
+                        await client.RequestAsync(args[1] == "check" ? IpcCommands.CheckUpdate : IpcCommands.InstallUpdate);
                         // Acompanha brevemente o estado (os ciclos do motor publicam fases/progresso).
                         for (var i = 0; i < 120; i++)
                         {
@@ -109,7 +109,7 @@ public static class ClientCli
                     var done = new TaskCompletionSource();
                     client.EventReceived += (name, data) =>
                     {
-                        if (name == "status")
+                        if (name == IpcEvents.Status)
                             Print(IpcProtocol.FromNode<ServiceStatus>(data), compact: true);
                     };
                     client.Disconnected += () => done.TrySetResult();
@@ -142,7 +142,7 @@ public static class ClientCli
 
         client.EventReceived += (name, data) =>
         {
-            if (name != "status") return;
+            if (name != IpcEvents.Status) return;
             var procedure = IpcProtocol.FromNode<ServiceStatus>(data)?.Procedure;
             if (procedure is null || procedure.DeviceId != deviceId) return;
             if (procedure.Message != lastMessage)
@@ -155,7 +155,7 @@ public static class ClientCli
         Console.CancelKeyPress += (_, e) =>
         {
             e.Cancel = true;
-            _ = client.RequestAsync("cancelProcedure");
+            _ = client.RequestAsync(IpcCommands.CancelProcedure);
         };
 
         await client.SubscribeAsync();
@@ -241,5 +241,5 @@ public static class ClientCli
     };
 
     private static string N(float? v, string unit, string format = "F0") =>
-        v is null ? "n/d" : $"{v.Value.ToString(format, CultureInfo.GetCultureInfo("pt-BR"))} {unit}";
+        v is null ? "n/d" : $"{v.Value.ToString(format, PtBr)} {unit}";
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using FanTray.Core.Automation;
 using FanTray.Core.Config;
@@ -79,7 +80,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
         get { lock (_statusGate) return _status; }
     }
 
-    public override Task StartAsync(System.Threading.CancellationToken cancellationToken)
+    public override Task StartAsync(CancellationToken cancellationToken)
     {
         // Nada de write-state do serviço anterior que tenha morrido sem cleanup
         // (queda de energia, kill -9): começamos sempre do estado da BIOS.
@@ -139,7 +140,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
         return base.StartAsync(cancellationToken);
     }
 
-    protected override async Task ExecuteAsync(System.Threading.CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
         var consecutiveFailures = 0;
@@ -180,7 +181,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
         }
     }
 
-    public override async Task StopAsync(System.Threading.CancellationToken cancellationToken)
+    public override async Task StopAsync(CancellationToken cancellationToken)
     {
         await base.StopAsync(cancellationToken).ConfigureAwait(false);
         _watchdog?.Dispose();
@@ -198,7 +199,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
 
     // ---------- IPC ----------
 
-    public async Task<JsonNode> HandleAsync(string command, JsonNode data, System.Threading.CancellationToken ct)
+    public async Task<JsonNode> HandleAsync(string command, JsonNode data, CancellationToken ct)
     {
         await Task.CompletedTask.ConfigureAwait(false); // comandos rodam na thread do IPC
         var engine = _engine ?? throw new IpcCommandException("O serviço ainda está iniciando.");
@@ -229,7 +230,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
             case IpcCommands.SaveConfig:
                 if (data is null) throw new IpcCommandException("Configuração vazia.");
                 AppConfig config;
-                try { config = ConfigSerializer.Deserialize(data.ToJsonString()).Item1; }
+                try { config = ConfigSerializer.Deserialize(data.ToJsonString()).Config; }
                 catch (ConfigException ex) { throw new IpcCommandException(ex.Message); }
                 var issues = ConfigValidator.Validate(config);
                 var errors = issues.Where(i => i.Severity == IssueSeverity.Error).ToList();
@@ -390,7 +391,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
             return;
 
         // Salva a curva medida no device e recarrega o motor.
-        var config = ConfigSerializer.Deserialize(ConfigSerializer.Serialize(engine.Config)).Item1;
+        var config = ConfigSerializer.Deserialize(ConfigSerializer.Serialize(engine.Config)).Config;
         var target = config.FindDevice(proc.DeviceId);
         if (target is null)
             return;
@@ -400,8 +401,7 @@ public sealed class ControlLoop : BackgroundService, IIpcHandler
     }
 
     private static string Version =>
-        typeof(ControlLoop).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
-            .Cast<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()
+        typeof(ControlLoop).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0] ?? "?";
 
     /// <summary>

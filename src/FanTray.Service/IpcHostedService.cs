@@ -10,7 +10,7 @@ public sealed class IpcHostedService(ControlLoop loop, ServiceOptions options, I
         void OnStatus(Ipc.ServiceStatus status)
         {
             if (server.ConnectionCount == 0) return;
-            server.BroadcastAsync("status", Ipc.IpcProtocol.ToNode(status));
+            server.BroadcastAsync(Ipc.IpcEvents.Status, Ipc.IpcProtocol.ToNode(status));
         }
         loop.StatusPublished += OnStatus;
         try

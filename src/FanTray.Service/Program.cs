@@ -24,7 +24,7 @@ internal class Program
         {
         }
 
-        FanTray.Service.CommandLine cli = FanTray.Service.CommandLine.Parse(args);
+        CommandLine cli = CommandLine.Parse(args);
         IReadOnlyList<string>? clientArgs = cli.Client;
         if (clientArgs != null)
         {
@@ -97,7 +97,7 @@ internal class Program
         builder.Logging.AddProvider(new FileLoggerProvider(ServicePaths.LogDirectory, cli.Simulated ? "fantray-sim" : "fantray"));
         builder.Services.AddSingleton(options);
         builder.Services.AddSingleton<IHardwareBackend>(_ => cli.Simulated
-            ? (IHardwareBackend)new SimulatedBackend(null!, 42, !cli.SimulatedGpuLocked)
+            ? (IHardwareBackend)new SimulatedBackend(null, 42, !cli.SimulatedGpuLocked)
             : new LhmBackend(cli.AllowWrite));
         builder.Services.AddSingleton<UpdateManager>();
         builder.Services.AddSingleton<ControlLoop>();
@@ -126,7 +126,7 @@ internal class Program
         return Environment.ExitCode;
     }
 
-    internal static int PrintDefaultConfig(FanTray.Service.CommandLine cli)
+    internal static int PrintDefaultConfig(CommandLine cli)
     {
         AppConfig appConfig = DefaultConfig.Create(cli.Simulated ? KnownBindings.Simulated : KnownBindings.AsusTufB550mPlus);
         string path = cli.OutputPath;
@@ -146,9 +146,9 @@ internal class Program
         return 0;
     }
 
-    internal static int RunDiagnostics(FanTray.Service.CommandLine cli)
+    internal static int RunDiagnostics(CommandLine cli)
     {
-        IHardwareBackend backend = ((!cli.Simulated) ? ((IHardwareBackend)new LhmBackend(false)) : ((IHardwareBackend)new SimulatedBackend(null!, 42, true)));
+        IHardwareBackend backend = !cli.Simulated ? new LhmBackend(false) : new SimulatedBackend(null, 42, true);
         try
         {
             backend.Refresh();

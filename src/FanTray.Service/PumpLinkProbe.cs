@@ -35,7 +35,7 @@ public static class PumpLinkProbe
     {
         var hw = simulated ? KnownBindings.Simulated : KnownBindings.AsusTufB550mPlus;
         var radiator = hw.RadiatorFans.ControlId;        // CPU_FAN
-        var radiatorLabel = hw.RadiatorFans.RpmSensorId; // rotação do CPU_FAN
+        var radiatorRpm = hw.RadiatorFans.RpmSensorId; // rotação do CPU_FAN
         var pump = hw.Pump.RpmSensorId;                  // CPU_OPT
 
         IHardwareBackend backend = simulated
@@ -67,12 +67,12 @@ public static class PumpLinkProbe
                 }
 
                 Console.WriteLine($"CPU {Fmt(cpu, "°C")}. Medindo por {Seconds} s sem alterar nada...");
-                var (baseRad, baseBase) = Sample(backend, radiatorLabel, pump, Seconds);
+                var (baseRad, basePump) = Sample(backend, radiatorRpm, pump, Seconds);
 
                 // Duty atual do CPU_FAN para poder devolver; e alvo: se ele já roda alto,
                 // leva a um nível intermediário para o teste ser baixo o bastante.
                 var original = backend.ReadDuty(radiator) ?? 100f;
-                var target = original < MaxCpuTemperatureC ? 100f : 40f;
+                var target = original < 70f ? 100f : 40f;
 
                 Console.WriteLine($"Colocando SOMENTE o CPU_FAN (radiador) em {target} % (estava em {original:F0} %) por 8 s. A bomba não é tocada.");
                 if (!backend.SetDuty(radiator, target))
@@ -82,37 +82,37 @@ public static class PumpLinkProbe
                 }
 
                 Thread.Sleep(EffectSettleMs);
-                var (runRad, runBase) = Sample(backend, radiatorLabel, pump, Seconds);
+                var (runRad, runPump) = Sample(backend, radiatorRpm, pump, Seconds);
 
                 backend.RestoreAll();
                 Console.WriteLine("CPU_FAN devolvido à BIOS. Medindo a recuperação por 4 s...");
                 Thread.Sleep(RestoreSettleMs);
-                var (redRad, redBase) = Sample(backend, radiatorLabel, pump, Seconds);
+                var (redRad, redPump) = Sample(backend, radiatorRpm, pump, Seconds);
 
                 Console.WriteLine();
                 Console.WriteLine($"                 antes      com CPU_FAN a {target} %   depois");
                 Console.WriteLine($"Radiador (CPU_FAN) {Fmt(baseRad, "rpm"),10} {Fmt(runRad, "rpm"),14} {Fmt(redRad, "rpm"),12}");
-                Console.WriteLine($"Bomba (CPU_OPT)    {Fmt(baseBase, "rpm"),10} {Fmt(runBase, "rpm"),14} {Fmt(redBase, "rpm"),12}");
+                Console.WriteLine($"Bomba (CPU_OPT)    {Fmt(basePump, "rpm"),10} {Fmt(runPump, "rpm"),14} {Fmt(redPump, "rpm"),12}");
                 Console.WriteLine();
 
                 // Menor delta relativo: a bomba só pode "seguir" se a resposta for comparável ao
                 // que o radiador mudou. Exigir isso impede que um radiador parado seja lido como
                 // vínculo.
                 var deltaRad = Change(baseRad, runRad);
-                var deltaBase = Change(baseBase, runBase);
+                var deltaPump = Change(basePump, runPump);
                 if (Math.Abs(deltaRad) < MovedThreshold)
                 {
                     Console.WriteLine("INCONCLUSIVO: o radiador quase não mudou de velocidade (a escrita pode não ter efeito neste header).");
                 }
-                else if (Math.Abs(deltaBase) > MovedThreshold && Math.Sign(deltaBase) == Math.Sign(deltaRad))
+                else if (Math.Abs(deltaPump) > MovedThreshold && Math.Sign(deltaPump) == Math.Sign(deltaRad))
                 {
-                    Console.WriteLine($"VINCULADO: a bomba mudou {Pct(deltaBase)} junto com o radiador ({Pct(deltaRad)}). " +
+                    Console.WriteLine($"VINCULADO: a bomba mudou {Pct(deltaPump)} junto com o radiador ({Pct(deltaRad)}). " +
                         "O CPU_OPT segue o CPU_FAN — o radiador NÃO pode ser reduzido sem reduzir a bomba. " +
                         "Ajuste na BIOS ou mude a bomba de header.");
                 }
                 else
                 {
-                    Console.WriteLine($"INDEPENDENTE: o radiador mudou {Pct(deltaRad)} e a bomba ficou estável ({Pct(deltaBase)}). " +
+                    Console.WriteLine($"INDEPENDENTE: o radiador mudou {Pct(deltaRad)} e a bomba ficou estável ({Pct(deltaPump)}). " +
                         "Seguro controlar separado.");
                 }
                 return 0;
@@ -124,7 +124,7 @@ public static class PumpLinkProbe
         }
         finally
         {
-            (backend as IDisposable)?.Dispose();
+            backend.Dispose();
         }
     }
 

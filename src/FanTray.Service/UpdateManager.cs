@@ -16,7 +16,7 @@ namespace FanTray.Service;
 /// O manager só <b>baixa e valida</b>. Quem decide que pode instalar é
 /// <see cref="UpdatePolicy"/>, a cada ciclo.
 ///
-/// Em modo simulação (<c>--simulate-updates</c>) nada é instalado.
+/// Em modo simulação (<c>--simulated</c>) nada é instalado.
 /// </summary>
 public sealed partial class UpdateManager : BackgroundService, IDisposable
 {
@@ -147,8 +147,8 @@ public sealed partial class UpdateManager : BackgroundService, IDisposable
                 bool check, install;
                 lock (_gate)
                 {
-                    var checking = _status.Phase is UpdatePhase.Downloading or UpdatePhase.Installing;
-                    check = !checking && (_checkRequested
+                    var busy = _status.Phase is UpdatePhase.Downloading or UpdatePhase.Installing;
+                    check = !busy && (_checkRequested
                         || UpdatePolicy.CheckDue(prefs, DateTimeOffset.UtcNow, _started, _lastAttempt, _failures));
                     _checkRequested = false;
                 }

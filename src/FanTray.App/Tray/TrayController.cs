@@ -177,8 +177,8 @@ public sealed class TrayController : IDisposable
     private void OpenCalibration(string deviceId)
     {
         var name = _connection.Config?.FindDevice(deviceId)?.Name ?? deviceId;
-        var calibratable = _connection.LastStatus is { Simulated: false };
-        var vm = new CalibrationViewModel(_connection, deviceId, name, calibratable,
+        var realHardware = _connection.LastStatus is { Simulated: false };
+        var vm = new CalibrationViewModel(_connection, deviceId, name, realHardware,
             _connection.Config?.Safety.CalibrationMaxC ?? new SafetyLimits().CalibrationMaxC);
         var window = new CalibrationWindow { DataContext = vm, Owner = _panel };
         vm.Saved += window.Close;
@@ -323,12 +323,12 @@ public sealed class TrayController : IDisposable
             icon.Visibility = Visibility.Visible;
             if (icon.ToolTipText != tooltip) icon.ToolTipText = tooltip;
             var content = contents[slot];
-            var glyph = content.Blink && _blinkPhase;
+            var dim = content.Blink && _blinkPhase;
             // O .ico e o handle GDI só mudam quando conteúdo, fase do pisca ou tamanho mudam —
             // sem isso o ícone seria recriado a cada tique do timer.
-            var key = $"{content}|{glyph}|{size}";
+            var key = $"{content}|{dim}|{size}";
             if (key == _iconKeys[slot]) continue;
-            var drawn = TrayIconRenderer.ToIcon(TrayIconRenderer.Render(content, size, glyph));
+            var drawn = TrayIconRenderer.ToIcon(TrayIconRenderer.Render(content, size, dim));
             icon.UpdateIcon(drawn);
             _drawn[slot]?.Dispose();       // o ícone anterior já não está em uso pela bandeja
             _drawn[slot] = drawn;

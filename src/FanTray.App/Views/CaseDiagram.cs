@@ -94,32 +94,32 @@ public sealed class CaseDiagram : FrameworkElement
 
         foreach (var slot in Enum.GetValues<CaseSlot>())
         {
-            var (center, out_) = Place(slot, box);
+            var (center, inward) = Place(slot, box);
             var data = diagram?.Slots.GetValueOrDefault(slot);
-            var rElem = fan / 2;
+            var radius = fan / 2;
 
             if (data is null)
             {
                 if (slot is not (CaseSlot.Side1 or CaseSlot.Side2)) // o bloqueio do PCIe é para a placa de vídeo
-                    dc.DrawEllipse(null, new Pen(border, 1) { DashStyle = DashStyles.Dot }, center, rElem * 0.8, rElem * 0.8);
+                    dc.DrawEllipse(null, new Pen(border, 1) { DashStyle = DashStyles.Dot }, center, radius * 0.8, radius * 0.8);
                 continue;
             }
 
             var color = data.Direction == AirDirection.Intake ? Intake : Exhaust;
             byte alpha = (byte)(70 + 185 * Math.Clamp(data.Speed, 0, 1));
             dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(alpha, color.R, color.G, color.B)),
-                new Pen(new SolidColorBrush(color), 1.5), center, rElem, rElem);
-            dc.DrawEllipse(Brush("CardBrush", Colors.Black), null, center, rElem * 0.22, rElem * 0.22);
+                new Pen(new SolidColorBrush(color), 1.5), center, radius, radius);
+            dc.DrawEllipse(Brush("CardBrush", Colors.Black), null, center, radius * 0.22, radius * 0.22);
 
             // seta do fluxo
             if (data.Direction == AirDirection.Intake)
-                Arrow(dc, center - out_ * (rElem + 22), out_, 18, color);
+                Arrow(dc, center - inward * (radius + 22), inward, 18, color);
             else
-                Arrow(dc, center - out_ * (rElem + 4), -out_, 18, color);
+                Arrow(dc, center - inward * (radius + 4), -inward, 18, color);
 
             // palavra, não centésimo: ventoinha que não gira lê-se "parada"
             if (data.Speed <= 0.01f)
-                Label(dc, "parada", center + out_ * (rElem + 10), muted, 9.5, dpi);
+                Label(dc, "parada", center + inward * (radius + 10), muted, 9.5, dpi);
 
             // rótulo
             Point anchor;
@@ -135,15 +135,15 @@ public sealed class CaseDiagram : FrameworkElement
                     align = TextAlignment.Right;
                     break;
                 case CaseSlot.Top1 or CaseSlot.Top2 or CaseSlot.Top3:
-                    anchor = center + new Vector(rElem + 4, rElem * 0.7);
+                    anchor = center + new Vector(radius + 4, radius * 0.7);
                     align = TextAlignment.Left;
                     break;
                 case CaseSlot.Bottom1 or CaseSlot.Bottom2:
-                    anchor = center + new Vector(rElem + 4, -rElem * 0.7);
+                    anchor = center + new Vector(radius + 4, -radius * 0.7);
                     align = TextAlignment.Left;
                     break;
                 default:
-                    anchor = center + new Vector(0, rElem + 9);
+                    anchor = center + new Vector(0, radius + 9);
                     align = TextAlignment.Center;
                     break;
             }

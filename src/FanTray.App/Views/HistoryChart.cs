@@ -82,7 +82,7 @@ public sealed class HistoryChart : FrameworkElement
 
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var plot = new Rect(Left, Top,
-            Math.Max(Top, ActualWidth - Left - Right), Math.Max(Top, ActualHeight - Top - Bottom));
+            Math.Max(10, ActualWidth - Left - Right), Math.Max(10, ActualHeight - Top - Bottom));
         var times = Times ?? Array.Empty<DateTimeOffset>();
         var lines = Lines ?? Array.Empty<ChartLine>();
 
@@ -90,7 +90,7 @@ public sealed class HistoryChart : FrameworkElement
         if (times.Count == 0 || values.Count == 0)
         {
             Draw(dc, "Sem dados neste período.",
-                new(plot.Left + plot.Width / 2, plot.Top + plot.Height / 2), muted, Right, dpi, TextAlignment.Center);
+                new(plot.Left + plot.Width / 2, plot.Top + plot.Height / 2), muted, 12, dpi, TextAlignment.Center);
             return;
         }
 
@@ -181,20 +181,20 @@ public sealed class HistoryChart : FrameworkElement
         }
 
         // O texto da medida usa a cor de texto do tema; a bolinha ao lado mostra a cor da série.
-        var brs = rows.Select(r => Text(r.Text, text, 11, dpi)).ToList();
-        double w = brs.Max(t => t.Width) + 26, h = brs.Sum(t => t.Height) + Top;
-        double bx = cx + Right + w > plot.Right ? cx - Right - w : cx + Right;
+        var texts = rows.Select(r => Text(r.Text, text, 11, dpi)).ToList();
+        double w = texts.Max(t => t.Width) + 26, h = texts.Sum(t => t.Height) + 10;
+        double bx = cx + 12 + w > plot.Right ? cx - 12 - w : cx + 12;
         var box = new Rect(bx, plot.Top + 4, w, h);
         dc.DrawRoundedRectangle(TryFindResource("CardBrush") as Brush ?? Brushes.Black,
             new Pen(TryFindResource("BorderBrush") as Brush ?? Brushes.Gray, 1), box, 6, 6);
         double ty = box.Top + 5;
-        for (int k = 0; k < brs.Count; k++)
+        for (int k = 0; k < texts.Count; k++)
         {
             if (rows[k].Swatch is { } swatch)
                 dc.DrawEllipse(new SolidColorBrush(swatch), null,
-                    new Point(box.Left + 10, ty + brs[k].Height / 2), 4, 4);
-            dc.DrawText(brs[k], new Point(box.Left + (rows[k].Swatch is null ? 8 : 18), ty));
-            ty += brs[k].Height;
+                    new Point(box.Left + 10, ty + texts[k].Height / 2), 4, 4);
+            dc.DrawText(texts[k], new Point(box.Left + (rows[k].Swatch is null ? 8 : 18), ty));
+            ty += texts[k].Height;
         }
     }
 

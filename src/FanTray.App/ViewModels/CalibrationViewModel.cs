@@ -103,7 +103,7 @@ public sealed class CalibrationViewModel : ObservableObject, IDisposable
             // A resposta traz o status: se já mostra esta calibração em andamento,
             // o término que vier pelo evento passa a valer.
             var status = IpcProtocol.FromNode<ServiceStatus>(await _connection.RequestAsync(
-                "startCalibration", new DeviceArgs(DeviceId)))?.Procedure;
+                IpcCommands.StartCalibration, new DeviceArgs(DeviceId)))?.Procedure;
             if (status is { Finished: false } && status.DeviceId == DeviceId) _sawRunning = true;
         }
         catch (Exception ex) when (ex is IpcCommandException or InvalidOperationException or IOException or TimeoutException)
@@ -115,7 +115,7 @@ public sealed class CalibrationViewModel : ObservableObject, IDisposable
 
     private async Task CancelAsync()
     {
-        try { await _connection.RequestAsync("cancelProcedure", null); }
+        try { await _connection.RequestAsync(IpcCommands.CancelProcedure, null); }
         catch (Exception ex) when (ex is IpcCommandException or InvalidOperationException or IOException or TimeoutException)
         {
             // O desfecho ainda chega pelo evento; isto aqui é a falha de transporte.

@@ -461,7 +461,7 @@ public sealed partial class CurvesViewModel : ObservableObject
         if (_modeId is not { } mode || _groupId is not { } group) return;
         await RunAsync(async () =>
         {
-            var node = await _connection.RequestAsync("getDefaultCurve", new CurveArgs(mode, group))
+            var node = await _connection.RequestAsync(IpcCommands.GetDefaultCurve, new CurveArgs(mode, group))
                 ?? throw new InvalidOperationException("O serviço não devolveu a curva padrão.");
             var curve = JsonSerializer.Deserialize<Curve>(node.ToJsonString(), ConfigSerializer.Options)
                 ?? throw new InvalidOperationException("Curva padrão inválida.");
@@ -531,7 +531,7 @@ public sealed partial class CurvesViewModel : ObservableObject
         MessageIsError = error;
     }
 
-    private static AppConfig Clone(AppConfig config) => ConfigSerializer.Deserialize(ConfigSerializer.Serialize(config), null).Item1;
+    private static AppConfig Clone(AppConfig config) => ConfigSerializer.Deserialize(ConfigSerializer.Serialize(config)).Config;
 
     private static string Capitalize(string s) => s.Length == 0 ? s : char.ToUpper(s[0], PtBr) + s[1..];
 

@@ -31,7 +31,7 @@ public sealed partial class CustomizeViewModel : ObservableObject
             new CardSectionViewModel("Temperaturas", temperatures.Select(t => t.Key).ToList()),
             new CardSectionViewModel("Grupos de fans", groups.Select(g => g.Key).ToList())
         ];
-        _alertsVisible = !_prefs.HiddenCards.Contains("alerts");
+        _alertsVisible = !_prefs.HiddenCards.Contains(PanelCards.Alerts);
         ResetCommand = new RelayCommand(_ =>
         {
             _prefs.HiddenCards.Clear();
@@ -54,7 +54,7 @@ public sealed partial class CustomizeViewModel : ObservableObject
         set
         {
             if (!Set(ref _alertsVisible, value)) return;
-            PanelLayout.SetVisible(_prefs, "alerts", value);
+            PanelLayout.SetVisible(_prefs, PanelCards.Alerts, value);
         }
     }
 

@@ -270,18 +270,18 @@ public sealed class DevicesViewModel : ObservableObject
                 : string.Join(" · ", new[] { live.Rpm is { } rpm ? $"{rpm.ToString("F0", Labels.PtBr)} rpm" : null,
                     ShownDuty.Of(live, engine) is { } d ? Labels.Pct(d) : null }.OfType<string>());
         }
-        LiveText = Rows.FirstOrDefault(r => r.Id == Selected?.Id)?.LiveText is { Length: > 0 } live2
-            ? $"Agora: {live2}" : "";
+        LiveText = Rows.FirstOrDefault(r => r.Id == Selected?.Id)?.LiveText is { Length: > 0 } selectedLive
+            ? $"Agora: {selectedLive}" : "";
 
-        var status1 = engine.Devices.FirstOrDefault(x => x.DeviceId == Editor?.Id);
+        var editedStatus = engine.Devices.FirstOrDefault(x => x.DeviceId == Editor?.Id);
         var device = Editor is null ? null : _connection.Config?.FindDevice(Editor.Id);
-        ControlText = status1 is null || device is null ? "" : Labels.Control(status1.Control, device.Type);
-        CanChooseControl = status1?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly);
-        _selectedDriven = status1?.Control == DeviceControl.FanTray;
-        _selectedWritable = status1?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly
+        ControlText = editedStatus is null || device is null ? "" : Labels.Control(editedStatus.Control, device.Type);
+        CanChooseControl = editedStatus?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly);
+        _selectedDriven = editedStatus?.Control == DeviceControl.FanTray;
+        _selectedWritable = editedStatus?.Control is not (DeviceControl.OffOnly or DeviceControl.FixedHighOnly
             or DeviceControl.NoFanHardware);
-        IdentifyHint = Editor?.NeedsIdentification == true && status1 is not null
-            ? FanTray.Core.Model.FanRoles.Hint(status1.Rpm) ?? "" : "";
+        IdentifyHint = Editor?.NeedsIdentification == true && editedStatus is not null
+            ? FanTray.Core.Model.FanRoles.Hint(editedStatus.Rpm) ?? "" : "";
 
         // A finished identification procedure: reflect it and free the buttons.
         if (status.Procedure is { Kind: ProcedureKind.Identify } proc
@@ -433,7 +433,7 @@ public sealed class DevicesViewModel : ObservableObject
             : $"\"{editor.Name}\" a 100 % por 3 s, as demais a 30 %…", false);
         try
         {
-            await _connection.RequestAsync("identify", new DeviceArgs(editor.Id));
+            await _connection.RequestAsync(IpcCommands.Identify, new DeviceArgs(editor.Id));
         }
         catch (Exception e) when (e is IpcCommandException or InvalidOperationException or IOException or TimeoutException)
         {
@@ -461,8 +461,8 @@ public sealed class DevicesViewModel : ObservableObject
 }
 
 /// <summary>
-/// One entry in the left mode rail. <see cref="IsActive"/> is update-only:
-/// it reflects <c>status.EffectiveMode</c>.
+/// One of the flyout's mode buttons. <see cref="IsActive"/> is update-only:
+/// it reflects <c>EngineState.ActiveModeId</c>.
 /// </summary>
 public sealed class ModeItem : ObservableObject
 {
@@ -503,7 +503,7 @@ public sealed class ModeItem : ObservableObject
     public System.Windows.Media.SolidColorBrush ActiveBackground { get; }
 
     /// <summary>
-    /// Matched against <c>status.EffectiveMode</c>; drives the active styling.
+    /// Matched against <c>EngineState.ActiveModeId</c>; drives the active styling.
     /// </summary>
     public bool IsActive
     {

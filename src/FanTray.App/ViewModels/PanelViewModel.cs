@@ -49,10 +49,10 @@ public sealed class PanelViewModel : ObservableObject
 
         _temperatureCards = new Dictionary<string, TemperatureCardViewModel>
         {
-            ["temp.cpu"] = new("CPU"),
-            ["temp.gpu"] = new("GPU"),
-            ["temp.liquid"] = new("Líquido"),
-            ["temp.board"] = new("Placa-mãe"),
+            [PanelCards.Cpu] = new("CPU"),
+            [PanelCards.Gpu] = new("GPU"),
+            [PanelCards.Liquid] = new("Líquido"),
+            [PanelCards.Board] = new("Placa-mãe"),
         };
         CustomizeCommand = new RelayCommand(_ => CustomizeRequested?.Invoke(), _ => _connection.Config is not null);
         ToggleAdvancedCommand = new RelayCommand(async _ => await SetAdvancedAsync(!Advanced), _ => _connected);
@@ -77,7 +77,7 @@ public sealed class PanelViewModel : ObservableObject
     public ICommand CustomizeCommand { get; }
     public ICommand ToggleAdvancedCommand { get; }
 
-    /// <summary>Abre a janela de personalizar (o MainWindow, que conhece a instância).</summary>
+    /// <summary>Abre a janela de personalizar (o TrayController, que conhece a instância).</summary>
     public Action? CustomizeRequested { get; set; }
 
     public string ModeName { get => _modeName; private set => Set(ref _modeName, value); }
@@ -147,7 +147,7 @@ public sealed class PanelViewModel : ObservableObject
         var keys = new List<string>();
         keys.AddRange(temps.Select(t => t.Key));
         keys.AddRange(groups.Select(g => g.Key));
-        keys.Add("alerts");
+        keys.Add(PanelCards.Alerts);
         return keys;
     }
 
@@ -243,7 +243,7 @@ public sealed class PanelViewModel : ObservableObject
             }
             Groups.Add(card);
         }
-        ShowAlerts = visible.Contains("alerts");
+        ShowAlerts = visible.Contains(PanelCards.Alerts);
         Raise(nameof(HasGroups));
     }
 
@@ -267,10 +267,10 @@ public sealed class PanelViewModel : ObservableObject
         }
 
         var roles = config.Sensors;
-        _temperatureCards["temp.cpu"].Update(roles.CpuTemperatureId, state, _history, config.TrayIcon);
-        _temperatureCards["temp.gpu"].Update(roles.GpuTemperatureId, state, _history, config.TrayIcon);
-        _temperatureCards["temp.liquid"].Update(roles.LiquidTemperatureId, state, _history, config.TrayIcon);
-        _temperatureCards["temp.board"].Update(roles.MotherboardTemperatureId, state, _history, config.TrayIcon);
+        _temperatureCards[PanelCards.Cpu].Update(roles.CpuTemperatureId, state, _history, config.TrayIcon);
+        _temperatureCards[PanelCards.Gpu].Update(roles.GpuTemperatureId, state, _history, config.TrayIcon);
+        _temperatureCards[PanelCards.Liquid].Update(roles.LiquidTemperatureId, state, _history, config.TrayIcon);
+        _temperatureCards[PanelCards.Board].Update(roles.MotherboardTemperatureId, state, _history, config.TrayIcon);
         Usage.Update(status.Usage, _history, state.Timestamp);
 
         var mode = config.FindMode(state.ActiveModeId);
@@ -356,7 +356,7 @@ public sealed class PanelViewModel : ObservableObject
         _polling = true;
         try
         {
-            var node = await _connection.RequestAsync("readSensors", null);
+            var node = await _connection.RequestAsync(IpcCommands.ReadSensors, null);
             var readings = IpcProtocol.FromNode<List<SensorReading>>(node) ?? [];
             var grouped = readings.GroupBy(r => r.HardwareName).ToList();
             if (!grouped.Select(g => g.Key).SequenceEqual(SensorGroups.Select(g => g.Title))

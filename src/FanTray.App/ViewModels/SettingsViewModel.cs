@@ -98,7 +98,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         try
         {
-            var node = await _connection.RequestAsync("readSensors");
+            var node = await _connection.RequestAsync(IpcCommands.ReadSensors);
             var readings = IpcProtocol.FromNode<List<SensorReading>>(node) ?? [];
             await Ui(() =>
             {
@@ -308,7 +308,7 @@ public sealed class SettingsViewModel : ObservableObject
 
         await RunAsync(async () =>
         {
-            var node = await _connection.RequestAsync("getDiagnostics");
+            var node = await _connection.RequestAsync(IpcCommands.GetDiagnostics);
             var report = IpcProtocol.FromNode<DiagnosticsResult>(node)?.Report ?? "";
             var status = _connection.LastStatus;
             var extra = status is null ? "" : $"""
@@ -392,7 +392,7 @@ public sealed class SettingsViewModel : ObservableObject
         await RunAsync(async () =>
         {
             var node = JsonNode.Parse(FanTray.Core.Config.ConfigSerializer.Serialize(imported));
-            await _connection.RequestAsync("saveConfig", node);
+            await _connection.RequestAsync(IpcCommands.SaveConfig, node);
             await _connection.RefreshConfigAsync();
             _dirty = false;
             await Ui(() =>
@@ -415,7 +415,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             await Ui(() => Show(ex.Message, error: true));
         }
-        catch (Exception ex) when (ex is TimeoutException or System.IO.IOException or System.Text.Json.JsonException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is TimeoutException or System.IO.IOException or System.Text.Json.JsonException)
         {
             await Ui(() => Show("Serviço indisponível no momento. Tente de novo em instantes.", error: true));
         }

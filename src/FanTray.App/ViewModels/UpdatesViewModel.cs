@@ -35,8 +35,8 @@ public sealed class UpdatesViewModel : ObservableObject
     {
         _connection = connection;
 
-        CheckCommand = new RelayCommand(async _ => await SendAsync("checkUpdate"), _ => _connected && !_busy && !Working);
-        InstallCommand = new RelayCommand(async _ => await SendAsync("installUpdate"), _ => _connected && !_busy && CanInstall);
+        CheckCommand = new RelayCommand(async _ => await SendAsync(IpcCommands.CheckUpdate), _ => _connected && !_busy && !Working);
+        InstallCommand = new RelayCommand(async _ => await SendAsync(IpcCommands.InstallUpdate), _ => _connected && !_busy && CanInstall);
         SkipCommand = new RelayCommand(async _ => await SkipAsync(), _ => _connected && CanInstall && !Working);
         OpenSiteCommand = new RelayCommand(_ => Open(SiteUrl + "/#novidades"));
     }

@@ -20,11 +20,11 @@ public sealed class UsagePanel
 
     public IReadOnlyList<UsageCardViewModel> Cards => [Cpu, Ram, Gpu, Vram, Power];
 
-    public UsageCardViewModel Cpu { get; } = new("use:cpu", "PROCESSADOR", "\uE950", Color.FromRgb(0x22, 0xd3, 0xee));
-    public UsageCardViewModel Ram { get; } = new("use:ram", "MEMÓRIA RAM", "\uE964", Color.FromRgb(0xa7, 0x8b, 0xfa));
-    public UsageCardViewModel Gpu { get; } = new("use:gpu", "PLACA DE VÍDEO", "\uE7F4", Color.FromRgb(0x34, 0xd3, 0x99));
-    public UsageCardViewModel Vram { get; } = new("use:vram", "MEMÓRIA DE VÍDEO", "\uE7F8", Color.FromRgb(0xf4, 0x72, 0xb6));
-    public UsageCardViewModel Power { get; } = new("use:power", "CONSUMO CPU + GPU", "\uE945", Color.FromRgb(0xfa, 0xcc, 0x15));
+    public UsageCardViewModel Cpu { get; } = new(CpuKey, "PROCESSADOR", "\uE950", Color.FromRgb(0x22, 0xd3, 0xee));
+    public UsageCardViewModel Ram { get; } = new(RamKey, "MEMÓRIA RAM", "\uE964", Color.FromRgb(0xa7, 0x8b, 0xfa));
+    public UsageCardViewModel Gpu { get; } = new(GpuKey, "PLACA DE VÍDEO", "\uE7F4", Color.FromRgb(0x34, 0xd3, 0x99));
+    public UsageCardViewModel Vram { get; } = new(VramKey, "MEMÓRIA DE VÍDEO", "\uE7F8", Color.FromRgb(0xf4, 0x72, 0xb6));
+    public UsageCardViewModel Power { get; } = new(PowerKey, "CONSUMO CPU + GPU", "\uE945", Color.FromRgb(0xfa, 0xcc, 0x15));
 
     public static void Record(LiveHistory history, SystemUsage u, DateTimeOffset now)
     {
